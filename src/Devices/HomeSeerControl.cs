@@ -3,7 +3,6 @@
  * or a start-end range. Features hold these in their Controls list, and the devices pick them by
  * use code or by words in the label to choose the value a command sends.
  */
-using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -70,6 +69,21 @@ namespace SOLNOTEC.Devices
                 control.RangeEnd = HomeSeerFeature.number(range["end"]).GetValueOrDefault();
             }
             return control;
+        }
+
+        /// <summary>A control without a label is not shown.</summary>
+        public bool isVisible { get { return Label != string.Empty; } }
+
+        /// <summary>A setpoint control sets a reading rather than switching the feature.</summary>
+        public static bool isReadingControl(HomeSeerControl c)
+        {
+            return c.Use == HomeSeerUse.HeatSetPoint || c.Use == HomeSeerUse.CoolSetPoint;
+        }
+
+        /// <summary>A control that opens or closes by its label alone, without an on or off code.</summary>
+        public static bool isInvertedDoorControl(HomeSeerControl c)
+        {
+            return c.Use == 0 && c.label(HomeSeerFeature.cOpen, HomeSeerFeature.cClose);
         }
 
         /// <summary>Whether the label holds any of the words.</summary>

@@ -3,7 +3,6 @@
  * copies the main feature's ref, the owner's address and a model into the device, available
  * mirrors the owner's online flag, and number renders a double in the invariant culture.
  */
-using System;
 using System.Globalization;
 using SOLNOTEC.BaseClass;
 
@@ -12,6 +11,9 @@ namespace SOLNOTEC.Devices
     /// <summary>Shared device-construction conventions of the HomeSeer devices.</summary>
     public static class HomeSeerDevice
     {
+        /// <summary>How a feature can be used.</summary>
+        public enum Access { ReadWrite, Read }
+
         /// <summary>Establish the identity the collections index by.</summary>
         public static void establish(SOLNOTECBaseDevice device, SOLNOTECHomeSeer owner, HomeSeerFeature main, string name)
         {

@@ -33,6 +33,18 @@ namespace SOLNOTEC.Devices
         /* The ref prefix of an event. */
         public const string cEvent = "event:";
 
+        /* Lower-case words matched against names, types, labels and keys. */
+        public const string cStatus = "status";
+        public const string cStatusAlt = "momentary";
+        public const string cStatusAltSwitch = "push button";
+        public const string cOpen = "open";
+        public const string cClose = "close";
+        public const string cAttributeTitle = "title";
+        public const string cAttributeTTitle = "track";
+        public const string cAttributeTStatus = "now playing";
+        public const string cAttributeAlbumArtist = "artist";
+        public const string cAttributeAlbum = "album";
+
         #endregion
 
         #region Fields
@@ -109,6 +121,17 @@ namespace SOLNOTEC.Devices
         public bool isEvent { get { return Ref.StartsWith(cEvent, StringComparison.Ordinal); } }
 
         public string EventId { get { return isEvent ? Ref.Substring(cEvent.Length) : string.Empty; } }
+
+        /// <summary>The name in lower case, matched against the attribute words.</summary>
+        public string Key { get { return Name.ToLowerInvariant(); } }
+
+        /// <summary>A thermostat feature sets a mode or a setpoint.</summary>
+        public bool isThermostat { get { return Api == cApiThermostat && hasAny(HomeSeerUse.HeatSetPoint, HomeSeerUse.CoolSetPoint, HomeSeerUse.ModeOff, HomeSeerUse.ModeHeat, HomeSeerUse.ModeCool, HomeSeerUse.ModeAuto); } }
+
+        public bool isBattery { get { return named(HomeSeerSensor.KEY_BATTERY); } }
+
+        /// <summary>A feature with controls can be set; one without can only be read.</summary>
+        public HomeSeerDevice.Access Access { get { return Controls.Count > 0 ? HomeSeerDevice.Access.ReadWrite : HomeSeerDevice.Access.Read; } }
 
         #endregion
 

@@ -41,6 +41,33 @@ namespace SOLNOTEC.Devices
 			/// Passed with the binary feature to HomeSeerSensor.stateOf on each update.
 			/// </summary>
 			private object[] cData;
+			/* constructors */
+			public HomeSeerReadings(SOLNOTECHomeSeer owner, HomeSeerFeature root, List<HomeSeerFeature> features, string name, HomeSeerFeature primary)
+			{
+				Owner = owner; Main = root; Features = features.ToList();
+				/* each quantity is read from the first feature that carries it */
+				foreach (var feature in Features)
+				{
+					var key = readingOf(feature);
+					if (key != null && !reads.ContainsKey(key)) reads[key] = feature;
+				}
+				/* the primary feature gives the binary state when it has a sensor kind */
+				cData = primary == null ? null : HomeSeerSensor.kindOf(primary);
+				Binary = cData != null ? primary : null;
+				Kind = (string)cData?[0] switch
+				{
+					"Contact" or "Door/Window" => "contactClosure",
+					"Motion" or "Presence" => "occupancy",
+					"Leak" => "water",
+					_ => null
+				};
+				/* establish and update common members */
+				HomeSeerDevice.establish(this, owner, root, name);
+				ID = root.Ref + cId;
+				update();
+				/* declare complete */
+				isInitialized = true;
+			}
 			/* properties for values passed into instance */
 			public string DeviceId => ID;
             public SOLNOTECHomeSeer Owner                          /* reference to HomeSeer platform hosting device */

@@ -120,7 +120,7 @@ namespace SOLNOTEC.Devices
 						/* if not representing a valve then the device does not operation as expected */
 						if (!isValve) return null;
 						/* get the first ammong controls claiming close */
-						on = Main.Controls.FirstOrDefault(control => control.named(HomeSeerFeature.cOpen));
+						on = Main.Controls.FirstOrDefault(control => control.label(HomeSeerFeature.cOpen));
                     }
                 }
 				// Tries control 1, then control 4, then, for valves only, the first control named
@@ -138,7 +138,7 @@ namespace SOLNOTEC.Devices
 					/* if not representing a valve then the device does not operation as expected */
 					if (!isValve) return null;
 					/* get the first ammong controls claiming open */
-					off = Main.Controls.FirstOrDefault(control => control.named(HomeSeerFeature.cClose));
+					off = Main.Controls.FirstOrDefault(control => control.label(HomeSeerFeature.cClose));
 				}
 				// Control 2, or else for valves the first control named cClose; otherwise null.
 				return off;

@@ -7,14 +7,24 @@
  */
 using System.Linq;
 
-using SOLNOTEC.BaseClass;
-using SOLNOTEC.BaseClass.EntityModel;
-
 namespace SOLNOTEC.Devices
 {
     public class HomeSeerSensor : HomeSeerRelay
     {
         #region Basic Constants
+
+        /* Keys of the readings, lower case as they are also matched against names. */
+        public const string KEY_TEMPERATURE = "temperature";
+        public const string KEY_HUMIDITY = "humidity";
+        public const string KEY_BATTERY = "battery";
+        public const string KEY_CARBON_DIOXIDE = "co2";
+        public const string KEY_LIGHT_LEVEL = "lightlevel";
+        public const string KEY_PRESSURE = "pressure";
+        public const string KEY_ENERGY = "energy";
+        public const string KEY_POWER = "power";
+        public const string KEY_VOLTAGE = "voltage";
+        public const string KEY_AMPERAGE = "amperage";
+        public const string KIND_TAMPER = "tamper";
 
         /// <summary>
         /// Each row holds kind name, words that identify the kind, status words meaning off, status

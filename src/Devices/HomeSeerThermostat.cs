@@ -80,7 +80,7 @@ namespace SOLNOTEC.Devices
             modes = new Dictionary<string, string>();
             if (mMode != null)
             {
-                foreach (var item in mMode.Controls.Where(f => f.Use == GenericDevices.kGraphicThermostatMode))
+                foreach (var item in mMode.Controls.Where(f => f.Use >= HomeSeerUse.ModeOff && f.Use <= HomeSeerUse.ModeAuto))
                 {
                     string label;
                     switch (item.Use)
@@ -89,13 +89,13 @@ namespace SOLNOTEC.Devices
                             label = GenericDevices.kOff;
                             break;
                         case 15:
-                            label = GenericDevices.kAuto;
-                            break;
-                        case 16:
                             label = GenericDevices.kHeat;
                             break;
-                        case 17:
+                        case 16:
                             label = GenericDevices.kCool;
+                            break;
+                        case 17:
+                            label = GenericDevices.kAuto;
                             break;
                         default:
                             label = item.Label;
@@ -112,7 +112,7 @@ namespace SOLNOTEC.Devices
             fanModes = new Dictionary<string, string>();
             if (mFanMode != null)
             {
-                foreach (var item in mFanMode.Controls.Where(f => f.Use == GenericDevices.kGraphicThermostatFanMode))
+                foreach (var item in mFanMode.Controls.Where(f => f.Use == HomeSeerUse.FanAuto || f.Use == HomeSeerUse.FanOn))
                 {
                     if (fanModes.ContainsKey(item.Label))
                     {

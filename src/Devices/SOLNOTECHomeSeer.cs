@@ -435,7 +435,7 @@ namespace SOLNOTEC.Devices
                 JToken temperature = root["isC"];
                 if (temperature != null)
                 {
-                    isCentigrade = (temperature.Type == JTokenType.Boolean) ? !(bool)temperature : HomeSeerFeature.text(temperature).ToLowerInvariant() == "true";
+                    isCentigrade = (temperature.Type == JTokenType.Boolean) ? (bool)temperature : HomeSeerFeature.text(temperature).ToLowerInvariant() == "true";
                 }
                 Model = HomeSeerFeature.text(root["version"]);
                 FirmwareVersion = HomeSeerFeature.text(root["address"]);
@@ -840,6 +840,7 @@ namespace SOLNOTEC.Devices
             // Only a newly stored device gets the console and exception sinks.
             device.Device.onConsole = onConsole;
             device.Device.onException = onException;
+            device.Device.members.AddRange(device.Features.Select(feature => feature.Ref));
             lock (Devices) { Devices[device.DeviceId] = device; }
             bool added;
             // settleDevices keeps onAdd to one call per id, even if the device is stored again
@@ -1088,10 +1089,9 @@ namespace SOLNOTEC.Devices
                     feature.setValue(raw);
                 }
                 List<IHomeSeerDevice> affected = snapshot(feature.Ref);
-                // When any device other than a security panel uses the feature, it is re-read
-                // filtered to this Ref; when only panels use it, the socket value alone is
-                // applied.
-                if (affected.Any(d => !(d is HomeSeerSecurity)))
+                // The feature is re-read filtered to this Ref, so its status text follows the value
+                // too; security panels read nothing else.
+                if (affected.Count > 0)
                 {
                     string body = poll.getString(request("request=get_feature_values_json&ref_filter=" + Uri.EscapeDataString(fileBase)), 1);
                     bool invalid; string reason;

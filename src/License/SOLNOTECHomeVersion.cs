@@ -85,9 +85,9 @@ namespace SOLNOTEC.License
         {
             onConsole?.Invoke($"SOLNOTECHomeVersion.parseResponse()");
             Match result = Match.Empty;
-            foreach (var pattern in new string[] { "V(\\d+)\\.(\\d+)", "C(\\d\\d)" })
+            foreach (var pattern in new string[] { "V((\\d+)\\.(\\d+)(?:\\.\\d+)?)", "C((\\d\\d)(?:\\.(\\d+))?)" })
             {
-                result = Regex.Match(response ?? string.Empty, Regex.Escape(pattern) + "(\\.(\\d+))?");
+                result = Regex.Match(response ?? string.Empty, pattern);
                 if (result.Success)
                 {
                     break;

@@ -6,8 +6,6 @@
  * members are reordered. Each enum except SOLNOTECPoolValueKind carries a SOLNOTECApi attribute
  * with a category:name string, and a few members carry their own string as well.
  */
-using System;
-
 namespace SOLNOTEC.BaseClass.EntityModel
 {
 	/// <summary>

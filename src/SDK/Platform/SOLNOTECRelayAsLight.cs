@@ -3,20 +3,7 @@
  * polling settings once, sync copies its live name and state, and every light command is passed
  * straight to the relay.
  */
-using SOLNOTEC.SDK.Device;
-using SOLNOTEC.SDK.Helpers.Link;
-using Crestron.DeviceDrivers.SDK;
-using Crestron.DeviceDrivers.SDK.AttributeModel;
-using Crestron.DeviceDrivers.SDK.EntityModel;
-using Crestron.DeviceDrivers.EntityModel;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using SOLNOTEC.BaseClass;
-using SOLNOTEC.SDK.Link;
-using SOLNOTEC.SDK.Protocol.Link.Tile;
-using SOLNOTEC.SDK.Protocol.Link;
-using SOLNOTEC.SDK.Common;
-using SOLNOTEC.SDK.Definitions;
-using SOLNOTEC.SDK.Helpers;
 
 
 namespace SOLNOTEC.SDK.Platform

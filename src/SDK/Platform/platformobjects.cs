@@ -8,30 +8,13 @@
  * onApplied fires. Update, onInitialize and onUpdate are passed straight to the handler.
  */
 using System;
-using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Device;
-using SOLNOTEC.SDK.Helpers;
-using SOLNOTEC.SDK.Link;
-using SOLNOTEC.SDK.Protocol.Link.Container;
-using SOLNOTEC.SDK.Protocol.Link.ContainerModel;
-using SOLNOTEC.SDK.Protocol.Link.Element;
-using SOLNOTEC.SDK.Protocol.Link.Tile;
-using Crestron.DeviceDrivers.EntityModel.Configuration;
-using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
-using SOLNOTEC.SDK.Protocol.Link;
 using Crestron.DeviceDrivers.EntityModel.Data;
-using System.Collections;
-using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using System.Linq;
-using SOLNOTEC.SDK.Personal;
-using SOLNOTEC.CPLLCSDKCommon;
 using Crestron.DeviceDrivers.EntityModel;
-using SOLNOTEC.SDK.Helpers.Link.Attributes;
-using SOLNOTEC.SDK.Helpers.Link;
 
 
 namespace SOLNOTEC.SDK.Platform
@@ -188,6 +171,20 @@ namespace SOLNOTEC.SDK.Platform
 		private CPLLCSDKDeviceRelay _handler;
 		public Action<CPLLCSDKPairedBinarySensor> onApplied;
 		#endregion
+
+		/// <summary>
+		/// The handler shows the sensor's state as textOn or textOff; the two texts are also its
+		/// live rows (title, default, text). The last six arguments are not used.
+		/// </summary>
+		public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice sensor, bool testing, string textOn, string textOff, object reserved1, object reserved2, object reserved3, object reserved4, object reserved5, object reserved6) : base(owner, sensor.ID)
+		{
+			this.Device = sensor;
+			RelaySensor(sensor);
+			RelaySensor(new CPLLCSDKDeviceRelay(this, sensor, textOn, textOff));
+			_live = new List<string[]> { new[] { "textOn", "On", textOn ?? "On" }, new[] { "textOff", "Off", textOff ?? "Off" } };
+			this.isTesting = testing;
+			this.UxCategory = DeviceUxCategory.Sensor;
+		}
 
 		#region PROPERTIES
 		private SOLNOTECRelayDevice RelaySensor() { return this._sensor; }

@@ -9,31 +9,16 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Numerics;
 using System.Threading;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using SOLNOTEC.BaseClass;
-using SOLNOTEC.Core;
 using SOLNOTEC.Devices;
 using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Helpers;
-using SOLNOTEC.SDK.Personal;
 using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.SDK.Platform.Interfaces;
 using Crestron.DeviceDrivers.SDK.EntityModel;
-using Crestron.DeviceDrivers.SDK;
-using Crestron.DeviceDrivers.EntityModel.Configuration;
 using Crestron.DeviceDrivers.EntityModel.Data;
-using Crestron.DeviceDrivers.EntityModel;
-using SOLNOTEC.Bridge.Thermostat;
-using SOLNOTEC.SDK.Protocol.Link;
-using SOLNOTEC.SDK.Helpers.Link.Attributes;
-using SOLNOTEC.SDK.Protocol.Link.Floor;
-using SOLNOTEC.SDK.Protocol.Link.Container;
-using SOLNOTEC.SDK.Protocol.Link.Common;
-using SOLNOTEC.SDK.Protocol.Link.Tile;
 
 
 namespace SOLNOTEC.SDK.HomeSeer.Platform
@@ -477,6 +462,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 				null),
 				HomeSeerEvent evento => new CPLLCSDKPairedButton(this, evento, jjk()),
 				HomeSeerSecurity power => new CPLLCSDKPairedSecurity(this, power, model => new SOLNOTECDeviceModelConsts(model), owner => new CPLLCSDKDevicePage(this, power), jjk()),
+				HomeSeerRelay relay when (useAsLights && !relay.isValve) => new CPLLCSDKPairedLight(this, new SOLNOTECRelayAsLight(relay), jjk(), null),
 				HomeSeerRelay relay when (relay.isValve) => new CPLLCSDKPairedSwitch(this, relay, jjk(), "valve", null, null, null, null, null, true),
 				HomeSeerRelay relay when (relay.Category == SOLNOTECSwitchCat.outlet) => new CPLLCSDKPairedOutlet(this, relay, jjk()),
 				HomeSeerRelay relay => new CPLLCSDKPairedSwitch(this, relay, jjk(), null, null, null, null, null, null, false),
