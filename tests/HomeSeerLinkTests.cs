@@ -73,6 +73,8 @@ namespace SOLNOTEC.Tests
             Assert.True(linked.Device<HomeSeerLock>("146").isOn);
             Assert.Equal("heat", linked.Device<HomeSeerThermostat>("150").currentMode);
             Assert.Equal(90, linked.Device<HomeSeerSensor>("191").batteryLevel);
+            Assert.True(linked.Link.isCentigrade);
+            Assert.True(linked.Device<HomeSeerReadings>("200:readings").isCelsius);
             Assert.Equal(22.5, linked.Device<HomeSeerReadings>("200:readings").temperature);
             Assert.True(House.Until(() => linked.Link.isOnline && linked.Link.Devices.Values.All(d => d.Device.isAvailable)));
             Assert.Equal(kinds.Count, linked.Added.Count);
