@@ -73,7 +73,7 @@ namespace SOLNOTEC.License
                     return;
                 }
                 major = int.Parse(match.Groups[2].Value);
-                minor = int.Parse(match.Groups[3].Value);
+                minor = match.Groups[3].Success ? int.Parse(match.Groups[3].Value) : 0;
                 mVersion = match.Groups[1].Value;
             }
             catch (Exception x)
