@@ -71,12 +71,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
         public DelegateDataDrivenConfigurationController(object definition, Func<ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> apply, SetTransportImplementationFunc setTransport, Action onChanged)
         {
-            Definition = definition;
             this.apply = apply;
         }
-
-        /// <summary>The configuration items the driver declared.</summary>
-        public object Definition { get; }
 
         public ConfigurationItemErrors ApplyConfigurationItems(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
