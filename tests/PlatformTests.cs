@@ -141,6 +141,29 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
+        public void ADeviceOfAnotherKindIsPairedAgain()
+        {
+            using var house = new House();
+            using var host = new Host();
+            Assert.Empty(host.Apply(house));
+            Assert.True(House.Until(() => host.State("111", "available") == "true"));
+            Assert.Contains("on", host.Paired["111"].Actions);
+            string valves = Path.GetTempFileName();
+            File.WriteAllText(valves, File.ReadAllText("house.json").Replace("\"name\": \"Switch\"", "\"name\": \"Valve\""));
+            house.Server.Stop();
+            var again = new HomeSeerStandIn(house.HttpPort, house.AsciiPort, null, null, valves);
+            try
+            {
+                again.Start();
+                Assert.True(House.Until(() => host.State("111", "kind") == "valve", 20));
+                Assert.Contains("open", host.Paired["111"].Actions);
+                Assert.True(House.Until(() => host.State("111", "available") == "true"));
+                host.Check("111", "close", "", "state", "cMoveStateClosed");
+            }
+            finally { again.Stop(); File.Delete(valves); }
+        }
+
+        [Fact]
         public void SwitchesPairAsLightsWhenAsked()
         {
             using var house = new House();

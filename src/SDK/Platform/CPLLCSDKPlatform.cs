@@ -146,8 +146,8 @@ namespace SOLNOTEC.SDK.Platform
         protected abstract IPlatformExtension pairAgain(IPlatformExtension old, SOLNOTECBaseDevice device);
 
         /// <summary>
-        /// True for a device already paired: the same kind is refreshed, another kind is paired
-        /// again.
+        /// True for a device already paired: the same device is refreshed; another device under
+        /// the same id, which the link announces only when the kind changed, is paired again.
         /// </summary>
         protected bool filterPairedDevice(SOLNOTECBaseDevice device)
         {
@@ -155,7 +155,7 @@ namespace SOLNOTEC.SDK.Platform
             Tuple<IPlatformExtension, SOLNOTECBaseDevice> paired;
             lock (mPaired) { mPaired.TryGetValue(device.ID, out paired); }
             if (paired == null) { return false; }
-            if (paired.Item2.GetType() != device.GetType())
+            if (!ReferenceEquals(paired.Item2, device))
             {
                 IPlatformExtension again = pairAgain(paired.Item1, device);
                 if (again != null) { establishPairedDevice(again, device, again.UxCategory); }
