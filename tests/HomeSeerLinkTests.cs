@@ -119,7 +119,7 @@ namespace SOLNOTEC.Tests
             check(door.setUnlock, () => !door.isOn);
             check(door.setLock, () => door.isOn);
             var hvac = linked.Device<HomeSeerThermostat>("150");
-            check(() => hvac.sendModeCommand("cool"), () => hvac.currentMode == "cool");
+            check(() => hvac.sendModeCommand("cool"), () => hvac.currentMode == "cool" && house.Server.ValueOf("151") == 2);
             check(() => hvac.sendFanCommand("On"), () => hvac.currentFanMode == "On");
             check(() => hvac.setHeatTemp(18), () => house.Server.ValueOf("153") == 18 && hvac.heat.value == 18);
             check(() => hvac.setCoolTemp(26), () => house.Server.ValueOf("154") == 26 && hvac.cool.value == 26);

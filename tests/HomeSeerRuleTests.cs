@@ -157,6 +157,10 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void ReadingsUpdateClampsHumidityAndBattery()
         {
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Assert.Equal(21.5, F("'value':21.5").Value); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
             HomeSeerFeature humidity = F("'ref':'11','name':'Humidity','status':'104.2 %','value':104.2");
             HomeSeerFeature battery = F("'ref':'12','name':'Battery','status':'120 %','value':120");
             HomeSeerReadings r = Assert.IsType<HomeSeerReadings>(Assert.Single(owner.create(Root(), new List<HomeSeerFeature> { humidity, battery })));
@@ -171,7 +175,8 @@ namespace SOLNOTEC.Tests
 
         // 4 ------------------------------------------------------------------
         [Theory]
-        [InlineData("Contact", "Open", 255, "", false)]                // in both lists: false wins
+        [InlineData("Contact", "Closed", 255, "", false)]              // words before the value
+        [InlineData("Contact", "Opened", 0, "", true)]
         [InlineData("Presence", "Home", 0, "", true)]
         [InlineData("Motion", "Motion Detected", 0, "", false)]        // no whole word: value decides
         [InlineData("Motion", "", 100, "1=255:On,2=0:Off", true)]      // off control wins over on control
@@ -207,6 +212,9 @@ namespace SOLNOTEC.Tests
                 Assert.Equal("", s.customArmingMode);
             }
 
+            Say(arming, "Armed Away With Delay"); panel.update();
+            Assert.True(s.isExitDelayActive);
+
             foreach (var (status, fire, burglar, any, entry) in new[] {
                 ("Fire Alarm", true, false, true, false), ("Burglar Alarm", false, true, true, false),
                 ("Fire Burglar", true, false, true, false), ("Alarm Restore", false, false, false, false),
@@ -216,10 +224,11 @@ namespace SOLNOTEC.Tests
                 Assert.Equal((status, fire, burglar, any, entry), (status, s.isFireAlarmActive, s.isBurglarAlarmActive, s.isAlarmActive, s.isEntryDelayActive));
             }
 
-            // isArming: "away " / "stay " followed by a space; api 8 type 10 needs one, others both.
+            // isArming: "away" / "stay" followed by a space or the end; api 8 type 10 needs one, others both.
             const string panelType = "'device_type':{'api':8,'type':10}";
             Assert.True(HomeSeerSecurity.isArming(F(panelType, "0:Away Mode")));
-            Assert.False(HomeSeerSecurity.isArming(F(panelType, "0:Armed Away")));
+            Assert.True(HomeSeerSecurity.isArming(F(panelType, "0:Armed Away")));
+            Assert.False(HomeSeerSecurity.isArming(F(panelType, "0:Unaway")));
             Assert.False(HomeSeerSecurity.isArming(F("", "0:Away Mode")));
             Assert.True(HomeSeerSecurity.isArming(F("", "0:Away Mode,0:Stay Mode")));
         }

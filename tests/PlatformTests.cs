@@ -31,11 +31,13 @@ namespace SOLNOTEC.Tests
                 Platform.onPaired = device => Paired[device.Id] = device;
             }
 
-            public ConfigurationItemErrors Apply(House house, params string[] settings)
+            public ConfigurationItemErrors Apply(House house, params string[] settings) => Apply(DataDrivenConfigurationController.ApplyConfigurationAction.InitialValueSet, string.Empty, house, settings);
+
+            public ConfigurationItemErrors Apply(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, House house, params string[] settings)
             {
                 var values = settings.Concat(new[] { "Module=127.0.0.1", $"Port={house.HttpPort}", $"TCPIP_Poll={house.AsciiPort}" })
                     .Select(s => s.Split('=', 2)).GroupBy(s => s[0]).ToDictionary(g => g.Key, g => (DriverEntityValue?)new DriverEntityValue(g.First()[1]));
-                return Platform.ConfigurationController.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.InitialValueSet, string.Empty, values);
+                return Platform.ConfigurationController.ApplyConfigurationItems(action, stepId, values);
             }
 
             public string State(string id, string key) => Paired.TryGetValue(id, out var device) && device.State.TryGetValue(key, out var value) ? value : null;
@@ -77,6 +79,9 @@ namespace SOLNOTEC.Tests
             Assert.Equal(new[] { "Module" }, empty.Apply(house, "Module=", "Username=bob", "Password=secret").Keys);
             Assert.Contains("Port", empty.Apply(house, "Port=70000").Keys);
             Assert.Empty(wrong.Paired);
+            // Accepting the Link step with the right password links at last.
+            Assert.Empty(wrong.Apply(DataDrivenConfigurationController.ApplyConfigurationAction.AcceptProposal, "Link", house, "Username=bob", "Password=secret"));
+            Assert.Equal(kinds.Count, wrong.Paired.Count);
         }
 
         [Fact]

@@ -238,7 +238,7 @@ namespace SOLNOTEC.Devices
             double result;
             // Any token whose text does not parse as an invariant float, such as a word, an object
             // or a boolean, gives null rather than throwing.
-            if (!double.TryParse(t.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+            if (!double.TryParse(t is JValue v ? v.ToString(CultureInfo.InvariantCulture) : t.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
                 return null;
             return result;
         }

@@ -317,14 +317,14 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// Matches the token followed by a space anywhere in the lowercased label, rejecting labels
-        /// that contain "un" or "no" directly before the token; "Set Away Mode" matches "away",
-        /// "Unaway" does not.
+        /// Matches the token followed by a space or the end anywhere in the lowercased label,
+        /// rejecting labels that contain "un" or "no" directly before the token; "Set Away Mode"
+        /// and "Armed Away" match "away", "Unaway" does not.
         /// </summary>
         private static bool containsArming(string label, string token)
         {
             var normalized = (label ?? string.Empty).ToLowerInvariant();
-            return normalized.Contains(token + " ")
+            return (normalized + " ").Contains(token + " ")
                 && !normalized.Contains("un" + token)
                 && !normalized.Contains("no" + token);
         }
@@ -354,7 +354,7 @@ namespace SOLNOTEC.Devices
                 var armingTokens = armingTokensOf(armingState);
                 // Delay flags are read first so that an unmapped status carrying a delay is not
                 // logged as unmapped.
-                var delayedExit = containsArming(armingState, "exitdelay") || armingTokens.Contains("with delay");
+                var delayedExit = containsArming(armingState, "exitdelay") || containsArming(armingState, "with delay");
                 var delayedEntry = containsArming(armingState, "entrydelay") || containsArming(armingState, "entry delay");
 
                 // Branches are tried in order and the first match wins; "Armed Stay" gives {armed,

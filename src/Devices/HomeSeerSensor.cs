@@ -33,7 +33,7 @@ namespace SOLNOTEC.Devices
         public static readonly object[][] Kinds = new[]
         {
             new object[] { "Motion",    new[] { "Motion"                                              }, new[] { "Clear", "Idle"                              }, new[] { "Motion", "Detected"                                 }, null,         null            },
-            new object[] { "Contact",   new[] { "Contact",  "Contact",  "Contact",  "Open",     "Opened"}, new[] { "Open",    "Opened",   "On"                  }, new[] { "Open",     "Contact", "Contact",  "Contact"    }, "Opened",     "Closed"        },
+            new object[] { "Contact",   new[] { "Contact",  "Contact",  "Contact",  "Open",     "Opened"}, new[] { "Closed",  "Close",    "Off"                 }, new[] { "Open",     "Opened",  "On",       "Contact"    }, "Opened",     "Closed"        },
             new object[] { "Smoke",     new[] { "Smoke"                                               }, new[] { "RF"                                         }, new[] { "Smoke"                                              }, null,         null            },
             new object[] { "Leak",      new[] { "Leak"                                                }, new[] { "Dry"                                        }, new[] { "Leak"                                               }, null,         null            },
             new object[] { "Presence",  new[] { "Occupancy", "Presence", "Occupied"                   }, new[] { "away",    "Vacant",   "Unoccupied"          }, new[] { "Occupancy", "home", "Occupied"                      }, "Present",    "Absent"        },

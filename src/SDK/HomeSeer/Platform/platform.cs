@@ -182,9 +182,9 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 
 		#region CONFIGURATION
 		/// <summary>
-		/// The Link step is answered with null at once. For other steps the base class applies the
-		/// values, and a link attempt runs only while jju() is empty, with partial true on the
-		/// initial value set. Errors gathered along the way come back through
+		/// The Link step is answered with null at once unless a proposal is accepted on it. Otherwise
+		/// the base class applies the values, and a link attempt runs only while jju() is empty, on
+		/// the initial value set (partial true) or an accepted Link proposal. Errors gathered along the way come back through
 		/// handleApplyConfigurationItemsReturn, and exceptions are logged instead of thrown.
 		/// </summary>
 		protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
@@ -193,7 +193,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 
 			try
 			{
-				if (stepId == "Link") { return null; }
+				if (stepId == "Link" && action != DataDrivenConfigurationController.ApplyConfigurationAction.AcceptProposal) { return null; }
 
 				base.ApplyConfigurationItems(action, stepId, values);
 
