@@ -184,8 +184,9 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 		/// <summary>
 		/// The Link step is answered with null at once unless a proposal is accepted on it. Otherwise
 		/// the base class applies the values, and a link attempt runs only while jju() is empty, on
-		/// the initial value set (partial true) or an accepted Link proposal. Errors gathered along the way come back through
-		/// handleApplyConfigurationItemsReturn, and exceptions are logged instead of thrown.
+		/// the initial value set (partial true) or an accepted Link proposal. Errors gathered along
+		/// the way come back through handleApplyConfigurationItemsReturn, and exceptions are logged
+		/// instead of thrown.
 		/// </summary>
 		protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
 		{
