@@ -49,8 +49,8 @@ namespace SOLNOTEC.SDK.Platform
 
         public IList<IPlatformExtension> Paired { get { lock (mPaired) { return mPaired.Values.Select(p => p.Item1).ToList(); } } }
 
-        protected bool useNativeShades => jjt().getBool(CPLLCIO.cNativeShades);
-        protected bool useAsLights => jjt().getBool(CPLLCIO.cAsLights);
+        protected bool useNativeShades => io().getBool(CPLLCIO.cNativeShades);
+        protected bool useAsLights => io().getBool(CPLLCIO.cAsLights);
 
         public virtual void Dispose()
         {
@@ -99,21 +99,21 @@ namespace SOLNOTEC.SDK.Platform
         // configuration
         //======================================================================
 
-        protected void hcv(CPLLCIO io) { mIO = io; }
-        protected CPLLCIO jjt() => mIO;
+        protected void setIO(CPLLCIO io) { mIO = io; }
+        protected CPLLCIO io() => mIO;
         /// <summary>The driver's id and version, which the configuration carries.</summary>
-        protected string jjp() => _module;
-        protected string jjs() => mVersion;
+        protected string driverId() => _module;
+        protected string driverVersion() => mVersion;
         /// <summary>Testing while the development flag is set.</summary>
-        protected bool jjk() => mTesting;
+        protected bool isTesting() => mTesting;
         /// <summary>The errors of the current apply.</summary>
-        protected ConfigurationItemErrors jju() => mErrors;
+        protected ConfigurationItemErrors errors() => mErrors;
 
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke($"[CPLLCSDKPlatform|ApplyConfigurationItems] action={action}, stepId={stepId}, values={values?.Count}");
             mErrors = new ConfigurationItemErrors();
-            jjt().apply(values, mErrors);
+            io().apply(values, mErrors);
             return handleApplyConfigurationItemsReturn();
         }
 

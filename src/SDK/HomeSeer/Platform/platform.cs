@@ -134,48 +134,48 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 			#region 📃 LIFECYCLE: start Configuration
 			onConsole?.Invoke($@"$Driver.Platform(module: ""{_module}"") => PLATFORM");
 
-			// The CPLLCIO handed to hcv comes first, because every step after it goes through
-			// jjt().
-			hcv(new CPLLCIO(jjp(), jjs()));
+			// The CPLLCIO handed to setIO comes first, because every step after it goes through
+			// io().
+			setIO(new CPLLCIO(driverId(), driverVersion()));
 
-			if (jjk())
+			if (isTesting())
 			{
-				jjt().onConsole = toConsole;
+				io().onConsole = toConsole;
 			}
 
-			jjt().onException = onException;
+			io().onException = onException;
 
 			// Starts with an empty host and port 80, matching the port fallback in Do_PartialLink.
-			jjt().establishIP(string.Empty, 80, string.Empty, string.Empty, false);
+			io().establishIP(string.Empty, 80, string.Empty, string.Empty, false);
 
-			jjt().addStep("Link");
+			io().addStep("Link");
 
-			jjt().addLM(owner.URL);
+			io().addLM(owner.URL);
 
 			// Listen-port setting, read back as TCPIP_Poll in Do_PartialLink; default 11000,
 			// allowed 1 to 65535.
-			jjt().addNumber("TCPIP_Poll", "SOLNOTEC Listen", "SOLNOTEC Port", 11000, 1, 65535, true, false);
+			io().addNumber("TCPIP_Poll", "SOLNOTEC Listen", "SOLNOTEC Port", 11000, 1, 65535, true, false);
 
-			jjt().addAsLights();
+			io().addAsLights();
 
-			jjt().addNativeShades();
+			io().addNativeShades();
 
-			jjt().addNativeFans();
+			io().addNativeFans();
 
-			jjt().addNativeSensors();
+			io().addNativeSensors();
 
-			jjt().addNativeSecurity();
+			io().addNativeSecurity();
 
-			jjt().addTempScale(true, null);
+			io().addTempScale(true, null);
 
 			// fillIn runs after every item has been added, so it sees the complete item list.
-			CPLLCIO.fillIn(jjt().Args.Definition.Items);
+			CPLLCIO.fillIn(io().Args.Definition.Items);
 
-			ConfigurationController = new DelegateDataDrivenConfigurationController(jjt().Args, ApplyConfigurationItems,
+			ConfigurationController = new DelegateDataDrivenConfigurationController(io().Args, ApplyConfigurationItems,
 				(DelegateDataDrivenConfigurationController.SetTransportImplementationFunc)null,
 				(Action)null);
 
-			jjt().ConfigurationController = ConfigurationController;
+			io().ConfigurationController = ConfigurationController;
 			#endregion
 		}
 		#endregion
@@ -183,7 +183,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 		#region CONFIGURATION
 		/// <summary>
 		/// The Link step is answered with null at once unless a proposal is accepted on it. Otherwise
-		/// the base class applies the values, and a link attempt runs only while jju() is empty, on
+		/// the base class applies the values, and a link attempt runs only while errors() is empty, on
 		/// the initial value set (partial true) or an accepted Link proposal. Errors gathered along
 		/// the way come back through handleApplyConfigurationItemsReturn, and exceptions are logged
 		/// instead of thrown.
@@ -200,7 +200,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 
 				Boolean partial = (action == DataDrivenConfigurationController.ApplyConfigurationAction.InitialValueSet);
 
-				if ((partial || ((action == DataDrivenConfigurationController.ApplyConfigurationAction.AcceptProposal) && (stepId == "Link"))) && (jju().Count == 0))
+				if ((partial || ((action == DataDrivenConfigurationController.ApplyConfigurationAction.AcceptProposal) && (stepId == "Link"))) && (errors().Count == 0))
 				{
 					Do_PartialLink(partial);
 				}
@@ -222,11 +222,11 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 		{
 			onConsole?.Invoke($@"$Driver.Platform(module: ""{_module}"") => Do_PartialLink({partial})");
 
-			string host = (jjt().getString("Module") ?? string.Empty).Trim();
-			int port = (int)jjt().getLong("Port");
-			string user = (jjt().getString("Username") ?? string.Empty).Trim();
-			string password = jjt().getString("Password") ?? string.Empty;
-			int tcip_poll = (int)jjt().getLong("TCPIP_Poll");
+			string host = (io().getString("Module") ?? string.Empty).Trim();
+			int port = (int)io().getLong("Port");
+			string user = (io().getString("Username") ?? string.Empty).Trim();
+			string password = io().getString("Password") ?? string.Empty;
+			int tcip_poll = (int)io().getLong("TCPIP_Poll");
 
 			// Zero or negative values fall back to the defaults.
 			if (port <= 0) { port = 80; }
@@ -436,15 +436,15 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 			// becomes a plain switch.
 			IPlatformExtension result = device switch
 			{
-				HomeSeerLight light => new CPLLCSDKPairedLight(this, light, jjk(), null),
-				HomeSeerLock habadze => new CPLLCSDKPairedLock(this, habadze, jjk()),
-				HomeSeerCover cover when (cover.Category == SOLNOTECCoverCat.garagedoor) => new CPLLCSDKPairedEntry(this, cover, jjk()),
-				HomeSeerCover cover when (useNativeShades) => new CPLLCSDKPairedShade(this, cover, jjk(), true, cover.hasPosition),
-				HomeSeerCover cover => new CPLLCSDKPairedCover(this, cover, jjk()),
-				HomeSeerFan fan => new CPLLCSDKPairedFan(this, fan, jjk()),
-				HomeSeerThermostat hvac => new CPLLCSDKPairedHVAC(this, hvac, jjk()),
+				HomeSeerLight light => new CPLLCSDKPairedLight(this, light, isTesting(), null),
+				HomeSeerLock habadze => new CPLLCSDKPairedLock(this, habadze, isTesting()),
+				HomeSeerCover cover when (cover.Category == SOLNOTECCoverCat.garagedoor) => new CPLLCSDKPairedEntry(this, cover, isTesting()),
+				HomeSeerCover cover when (useNativeShades) => new CPLLCSDKPairedShade(this, cover, isTesting(), true, cover.hasPosition),
+				HomeSeerCover cover => new CPLLCSDKPairedCover(this, cover, isTesting()),
+				HomeSeerFan fan => new CPLLCSDKPairedFan(this, fan, isTesting()),
+				HomeSeerThermostat hvac => new CPLLCSDKPairedHVAC(this, hvac, isTesting()),
 				HomeSeerSensor sensor => new CPLLCSDKPairedBinarySensor(this, sensor,
-				jjk(),
+				isTesting(),
 				sensor.TextOn,
 				sensor.TextOff,
 				null,
@@ -454,19 +454,19 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 				null,
 				null
 				),
-				HomeSeerMediaPlayer media => new CPLLCSDKPairedMediaPlayer(this, media, jjk()),
+				HomeSeerMediaPlayer media => new CPLLCSDKPairedMediaPlayer(this, media, isTesting()),
 				HomeSeerReadings readings => new CPLLCSDKPairedSensor(this, readings,
-				jjk(),
+				isTesting(),
 				kindOf(readings.Kind),
 				null, null, null, null, null,
 				null,
 				null),
-				HomeSeerEvent evento => new CPLLCSDKPairedButton(this, evento, jjk()),
-				HomeSeerSecurity power => new CPLLCSDKPairedSecurity(this, power, model => new SOLNOTECDeviceModelConsts(model), owner => new CPLLCSDKDevicePage(this, power), jjk()),
-				HomeSeerRelay relay when (useAsLights && !relay.isValve) => new CPLLCSDKPairedLight(this, new SOLNOTECRelayAsLight(relay), jjk(), null),
-				HomeSeerRelay relay when (relay.isValve) => new CPLLCSDKPairedSwitch(this, relay, jjk(), "valve", null, null, null, null, null, true),
-				HomeSeerRelay relay when (relay.Category == SOLNOTECSwitchCat.outlet) => new CPLLCSDKPairedOutlet(this, relay, jjk()),
-				HomeSeerRelay relay => new CPLLCSDKPairedSwitch(this, relay, jjk(), null, null, null, null, null, null, false),
+				HomeSeerEvent evento => new CPLLCSDKPairedButton(this, evento, isTesting()),
+				HomeSeerSecurity power => new CPLLCSDKPairedSecurity(this, power, model => new SOLNOTECDeviceModelConsts(model), owner => new CPLLCSDKDevicePage(this, power), isTesting()),
+				HomeSeerRelay relay when (useAsLights && !relay.isValve) => new CPLLCSDKPairedLight(this, new SOLNOTECRelayAsLight(relay), isTesting(), null),
+				HomeSeerRelay relay when (relay.isValve) => new CPLLCSDKPairedSwitch(this, relay, isTesting(), "valve", null, null, null, null, null, true),
+				HomeSeerRelay relay when (relay.Category == SOLNOTECSwitchCat.outlet) => new CPLLCSDKPairedOutlet(this, relay, isTesting()),
+				HomeSeerRelay relay => new CPLLCSDKPairedSwitch(this, relay, isTesting(), null, null, null, null, null, null, false),
 				_ => null,
 			};
 
