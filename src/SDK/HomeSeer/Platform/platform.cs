@@ -4,7 +4,7 @@
  * through callbacks, and OnAdd pairs it with a control-side extension chosen by its type. Link
  * failures take one of two paths. A failure raised on the thread running Link becomes an error on
  * a configuration field. A failure raised later clears the stored keys, so the next configuration
- * pass logs in again and relinks. The `_` lock serializes link attempts, and volatile fields carry
+ * pass logs in again and relinks. `_linkLock` serializes link attempts, and volatile fields carry
  * link state between that lock and the callbacks.
  */
 using System;
@@ -41,12 +41,12 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 		/// Lock object held for the whole of Do_PartialLink, so two configuration passes cannot
 		/// create or relink the connection at the same time.
 		/// </summary>
-		private readonly object _ = new object();
+		private readonly object _linkLock = new object();
 		/// <summary>
 		/// Long-lived link, created on the first Do_PartialLink that gets past the login check and
 		/// reused afterwards; null until then.
 		/// </summary>
-		private SOLNOTECHomeSeer talravio;
+		private SOLNOTECHomeSeer _link;
 		/// <summary>
 		/// Separate instance used only for checkLogin, so checking credentials does not disturb the
 		/// running link.
@@ -83,7 +83,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 		/// </summary>
 		private volatile bool doDispose;
 		/// <summary>
-		/// Managed thread id currently inside talravio.Link, or -1 outside it; callbacks use it to
+		/// Managed thread id currently inside _link.Link, or -1 outside it; callbacks use it to
 		/// tell whether they fired synchronously during Link.
 		/// </summary>
 		private volatile int linkErrorThreadID = -1;
@@ -112,7 +112,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 			doDispose = true;
 			base.Dispose();
 
-			talravio?.Dispose();
+			_link?.Dispose();
 			_login.Dispose();
 		}
 
@@ -122,9 +122,9 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 
 			base.handleDebug();
 
-			// talravio may still be null here; a link created later receives the console in
+			// _link may still be null here; a link created later receives the console in
 			// Do_PartialLink.
-			talravio?.setConsole(onConsole);
+			_link?.setConsole(onConsole);
 			_login.onConsole = onConsole;
 		}
 
@@ -146,7 +146,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 			io().onException = onException;
 
 			// Starts with an empty host and port 80, matching the port fallback in Do_PartialLink.
-			io().establishIP(string.Empty, 80, string.Empty, string.Empty, false);
+			io().establishIP(string.Empty, SOLNOTECHomeSeer.defaultPort, string.Empty, string.Empty, false);
 
 			io().addStep("Link");
 
@@ -154,7 +154,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 
 			// Listen-port setting, read back as TCPIP_Poll in Do_PartialLink; default 11000,
 			// allowed 1 to 65535.
-			io().addNumber("TCPIP_Poll", "SOLNOTEC Listen", "SOLNOTEC Port", 11000, 1, 65535, true, false);
+			io().addNumber("TCPIP_Poll", "SOLNOTEC Listen", "SOLNOTEC Port", SOLNOTECHomeSeer.defaultAsciiPort, 1, 65535, true, false);
 
 			io().addAsLights();
 
@@ -226,23 +226,23 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 			int port = (int)io().getLong("Port");
 			string user = (io().getString("Username") ?? string.Empty).Trim();
 			string password = io().getString("Password") ?? string.Empty;
-			int tcip_poll = (int)io().getLong("TCPIP_Poll");
+			int asciiPort = (int)io().getLong("TCPIP_Poll");
 
 			// Zero or negative values fall back to the defaults.
-			if (port <= 0) { port = 80; }
-			if (tcip_poll <= 0) { tcip_poll = 11000; }
+			if (port <= 0) { port = SOLNOTECHomeSeer.defaultPort; }
+			if (asciiPort <= 0) { asciiPort = SOLNOTECHomeSeer.defaultAsciiPort; }
 
 			// Example: host "hub", port 0, user "u", password "p" and listen port 0 give
 			// "hub:80/'u'/'p'/11000".
-			string address = $"{host}:{port}/'{user}'/'{password}'/{tcip_poll}";
+			string address = $"{host}:{port}/'{user}'/'{password}'/{asciiPort}";
 
 			try
 			{
-				lock (_)
+				lock (_linkLock)
 				{
 					if (doDispose) { return; }
 
-					if (talravio is not null && address == _address) { return; }
+					if (_link is not null && address == _address) { return; }
 
 					string login_address = $"{host}:{port}/'{user}'/'{password}'";
 
@@ -272,20 +272,20 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 
 					// Callbacks are wired once, when the link is created, and stay attached across
 					// relinks.
-					if (talravio is null)
+					if (_link is null)
 					{
-						talravio = new SOLNOTECHomeSeer();
-						talravio.onException = onException;
-						talravio.onError = (message) => onLinkError(message);
-						talravio.onInvalidIP = () => onLinkInvalidIP();
-						talravio.onInvalidLogin = () => onLinkInvalidLogin();
-						talravio.onAsciiNotListening = (string message) => onAsciiNotListening(message);
+						_link = new SOLNOTECHomeSeer();
+						_link.onException = onException;
+						_link.onError = (message) => onLinkError(message);
+						_link.onInvalidIP = () => onLinkInvalidIP();
+						_link.onInvalidLogin = () => onLinkInvalidLogin();
+						_link.onAsciiNotListening = (string message) => onAsciiNotListening(message);
 
-						talravio.onAdd = device => OnAdd(device);
-						talravio.onUpdate = device => onUpdate(device);
-						talravio.onEnd = () => onEnd();
+						_link.onAdd = device => OnAdd(device);
+						_link.onUpdate = device => onUpdate(device);
+						_link.onEnd = () => onEnd();
 
-						talravio.setConsole(onConsole);
+						_link.setConsole(onConsole);
 					}
 
 					// The key is cleared and reset only after a clean link. The flags are reset
@@ -301,7 +301,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 
 					try
 					{
-						worked = talravio.Link(host, port, user, password, tcip_poll, partial);
+						worked = _link.Link(host, port, user, password, asciiPort, partial);
 					}
 					finally
 					{
@@ -312,7 +312,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 
 					if (doDispose)
 					{
-						talravio.Dispose();
+						_link.Dispose();
 
 						return;
 					}
@@ -437,7 +437,7 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 			IPlatformExtension result = device switch
 			{
 				HomeSeerLight light => new CPLLCSDKPairedLight(this, light, isTesting(), null),
-				HomeSeerLock habadze => new CPLLCSDKPairedLock(this, habadze, isTesting()),
+				HomeSeerLock lockDevice => new CPLLCSDKPairedLock(this, lockDevice, isTesting()),
 				HomeSeerCover cover when (cover.Category == SOLNOTECCoverCat.garagedoor) => new CPLLCSDKPairedEntry(this, cover, isTesting()),
 				HomeSeerCover cover when (useNativeShades) => new CPLLCSDKPairedShade(this, cover, isTesting(), true, cover.hasPosition),
 				HomeSeerCover cover => new CPLLCSDKPairedCover(this, cover, isTesting()),
@@ -461,8 +461,8 @@ namespace SOLNOTEC.SDK.HomeSeer.Platform
 				null, null, null, null, null,
 				null,
 				null),
-				HomeSeerEvent evento => new CPLLCSDKPairedButton(this, evento, isTesting()),
-				HomeSeerSecurity power => new CPLLCSDKPairedSecurity(this, power, model => new SOLNOTECDeviceModelConsts(model), owner => new CPLLCSDKDevicePage(this, power), isTesting()),
+				HomeSeerEvent homeSeerEvent => new CPLLCSDKPairedButton(this, homeSeerEvent, isTesting()),
+				HomeSeerSecurity security => new CPLLCSDKPairedSecurity(this, security, model => new SOLNOTECDeviceModelConsts(model), owner => new CPLLCSDKDevicePage(this, security), isTesting()),
 				HomeSeerRelay relay when (useAsLights && !relay.isValve) => new CPLLCSDKPairedLight(this, new SOLNOTECRelayAsLight(relay), isTesting(), null),
 				HomeSeerRelay relay when (relay.isValve) => new CPLLCSDKPairedSwitch(this, relay, isTesting(), "valve", null, null, null, null, null, true),
 				HomeSeerRelay relay when (relay.Category == SOLNOTECSwitchCat.outlet) => new CPLLCSDKPairedOutlet(this, relay, isTesting()),
