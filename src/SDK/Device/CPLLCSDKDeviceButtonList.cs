@@ -17,12 +17,12 @@ namespace SOLNOTEC.SDK.Device
     public abstract class CPLLCSDKDeviceButtonList
     {
         public Action<string> onConsole;
-        protected readonly ICPLLCOwner ow;
+        protected readonly ICPLLCOwner owner;
         protected readonly CPLLCSDKExtensionUIButtonList _list;
 
         protected CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number)
         {
-            ow = owner;
+            this.owner = owner;
             _list = newList(item, number);
         }
 

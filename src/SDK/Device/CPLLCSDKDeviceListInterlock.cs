@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK.Device
         protected override SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
             onConsole?.Invoke($"以自定义多按钮接口扩展类型【{this.GetType().Name}】初始化数量为【{number}】项目名【{item}】的交错互锁小型列表按钮控制器。");
-            return new Extension.CPLLCSDKExtensionUIListInterlock(this, this.ow.coverType, 100, item, number);
+            return new Extension.CPLLCSDKExtensionUIListInterlock(this, this.owner.coverType, 100, item, number);
         }
 
         /// <summary>

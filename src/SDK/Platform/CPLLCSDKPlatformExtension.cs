@@ -1,9 +1,10 @@
 /*
  * Base of every paired device. It holds the device, the settings shown for it and one small
- * mechanism that carries everything to the host: state entries (eDict, filled through show) and
- * actions (offered through offer, run through Invoke). RaiseDefinitionChangedEvent tells the host
- * when the state differs from what it last saw. The host applies configuration through
- * ConfigurationController; the first apply finds eDict empty, and the subclass sets up there.
+ * mechanism that carries everything to the host: state entries (stateEntries, filled through
+ * show) and actions (offered through offer, run through Invoke). RaiseDefinitionChangedEvent tells
+ * the host when the state differs from what it last saw. The host applies configuration through
+ * ConfigurationController; the first apply finds stateEntries empty, and the subclass sets up
+ * there.
  */
 using System;
 using System.Collections.Generic;
@@ -51,11 +52,11 @@ namespace SOLNOTEC.SDK.Platform
         public Action<IPlatformExtension> onChanged { get; set; }
         protected CPLLCSDKPlatformExtension Base { get; set; }
         protected CPLLCSDKPlatformExtension Entity { get; set; }
-        protected HostCapabilities ci { get; } = new HostCapabilities();
+        protected HostCapabilities hostCapabilities { get; } = new HostCapabilities();
         /// <summary>The state entries; empty until the first setup.</summary>
-        protected Dictionary<string, string> eDict => mState;
+        protected Dictionary<string, string> stateEntries => mState;
         /// <summary>Receiver of live texts, which are shown as state entries.</summary>
-        protected CPLLCSDKPlatformExtension nd => this;
+        protected CPLLCSDKPlatformExtension liveReceiver => this;
 
         public IDictionary<string, string> State { get { lock (mState) { return new Dictionary<string, string>(mState); } } }
         public IEnumerable<string> Actions { get { lock (mActions) { return mActions.Keys.ToList(); } } }

@@ -3,9 +3,9 @@
  * object that drives it on the control side. Each extension keeps the device and its handler in
  * private fields, reached through accessor methods that share one name and are told apart by
  * argument type. Link gives the extension its name and passes the console and exception sinks to
- * the handler before linking it. On an apply that finds eDict empty, the handler sets up its
- * attributes, actions, events and initial state, after which the definition change is raised and
- * onApplied fires. Update, onInitialize and onUpdate are passed straight to the handler.
+ * the handler before linking it. On an apply that finds stateEntries empty, the handler sets up
+ * its attributes, actions, events and initial state, after which the definition change is raised
+ * and onApplied fires. Update, onInitialize and onUpdate are passed straight to the handler.
  */
 using System;
 using SOLNOTEC.SDK.Device;
@@ -123,9 +123,9 @@ namespace SOLNOTEC.SDK.Platform
 
 			base.ApplyConfigurationItems(action, stepId, values);
 
-			// Setup runs only while eDict is empty. RaiseDefinitionChangedEvent is called after
-			// the handler steps, so listeners are told after those steps ran.
-			if (this.eDict.Count == 0)
+			// Setup runs only while stateEntries is empty. RaiseDefinitionChangedEvent is called
+			// after the handler steps, so listeners are told after those steps ran.
+			if (this.stateEntries.Count == 0)
 			{
 				this.HandlerAppliance().RetrieveAttributes();
 				this.HandlerAppliance().establishActions();
@@ -243,7 +243,7 @@ namespace SOLNOTEC.SDK.Platform
 			// Null text is stored as empty, and the row keeps it for later replay by onLive.
 			row[2] = text ?? string.Empty;
 
-			nd?.setLive(row[0], row[2]);
+			liveReceiver?.setLive(row[0], row[2]);
 		}
 
 		public override void Link()
@@ -265,7 +265,7 @@ namespace SOLNOTEC.SDK.Platform
 
 			base.ApplyConfigurationItems(action, stepId, values);
 
-			if (this.eDict.Count == 0)
+			if (this.stateEntries.Count == 0)
 			{
 				this.HandlerSensor().RetrieveAttributes();
 				this.HandlerSensor().establishActions();
@@ -294,7 +294,7 @@ namespace SOLNOTEC.SDK.Platform
 			// Replays every stored row, so texts set earlier through setDisplay are sent again.
 			foreach (var row in _live)
 			{
-				nd?.setLive(row[0], row[2]);
+				liveReceiver?.setLive(row[0], row[2]);
 			}
 		}
 		#endregion
@@ -384,7 +384,7 @@ namespace SOLNOTEC.SDK.Platform
 			this.Settings.defHome = false;
 			this.Settings.defRoom = true;
 			this.Settings.defTileOnly = true;
-			this.Settings.defAuto = ci.AutomationHomeKit;
+			this.Settings.defAuto = hostCapabilities.AutomationHomeKit;
 			this.Settings.hasActions = true;
 			this.Settings.hasEvents = true;
 			this.Settings.hasClick = true;
@@ -443,7 +443,7 @@ namespace SOLNOTEC.SDK.Platform
 
 			base.ApplyConfigurationItems(action, stepId, values);
 
-			if (this.eDict.Count == 0)
+			if (this.stateEntries.Count == 0)
 			{
 				this.HandlerButton().RetrieveAttributes();
 				this.HandlerButton().establishActions();
