@@ -1,8 +1,8 @@
 /*
  * Pairs a hub device (an appliance, a relay read as a binary sensor, or a button) with a handler
  * object that drives it on the control side. Each extension keeps the device and its handler in
- * private fields, reached through accessor methods that share one name and are told apart by
- * argument type. Link gives the extension its name and passes the console and exception sinks to
+ * private fields, reached through accessor methods: one pair named after the device, and a
+ * Handler pair for the handler. Link gives the extension its name and passes the console and exception sinks to
  * the handler before linking it. On an apply that finds stateEntries empty, the handler sets up
  * its attributes, actions, events and initial state, after which the definition change is raised
  * and onApplied fires. Update, onInitialize and onUpdate are passed straight to the handler.
@@ -47,11 +47,7 @@ namespace SOLNOTEC.SDK.Platform
 			return this._handler;
 		}
 
-		/// <summary>
-		/// Shares its name with the device setter; the argument type decides which field is
-		/// written.
-		/// </summary>
-		private void Appliance(CPLLCSDKDeviceAppliance value)
+		private void HandlerAppliance(CPLLCSDKDeviceAppliance value)
 		{
 			this._handler = value;
 		}
@@ -69,9 +65,9 @@ namespace SOLNOTEC.SDK.Platform
 		{
 			onConsole?.Invoke($@"CPLLCSDKPairedAppliance({this.Appliance().Name}) => updateDevice()");
 
-			// The double cast throws InvalidCastException when device is of another type; null is
-			// stored as null.
-			this.Appliance((SOLNOTECApplianceDevice)(object)device);
+			// The cast throws InvalidCastException when device is of another type; null is stored
+			// as null.
+			this.Appliance((SOLNOTECApplianceDevice)device);
 		}
 		#endregion
 
@@ -180,7 +176,7 @@ namespace SOLNOTEC.SDK.Platform
 		{
 			this.Device = sensor;
 			RelaySensor(sensor);
-			RelaySensor(new CPLLCSDKDeviceRelay(this, sensor, textOn, textOff));
+			HandlerSensor(new CPLLCSDKDeviceRelay(this, sensor, textOn, textOff));
 			_live = new List<string[]> { new[] { "textOn", "On", textOn ?? "On" }, new[] { "textOff", "Off", textOff ?? "Off" } };
 			this.isTesting = testing;
 			this.UxCategory = DeviceUxCategory.Sensor;
@@ -195,7 +191,7 @@ namespace SOLNOTEC.SDK.Platform
 		}
 		private CPLLCSDKDeviceRelay HandlerSensor() { return this._handler; }
 
-		private void RelaySensor(CPLLCSDKDeviceRelay value)
+		private void HandlerSensor(CPLLCSDKDeviceRelay value)
 		{
 			this._handler = value;
 		}
@@ -214,7 +210,7 @@ namespace SOLNOTEC.SDK.Platform
 		{
 			onConsole?.Invoke($@"CPLLCSDKPairedBinarySensor({this.RelaySensor().Name}) => updateDevice()");
 
-			this.RelaySensor((SOLNOTECRelayDevice)(object)device);
+			this.RelaySensor((SOLNOTECRelayDevice)device);
 
 		}
 		#endregion
@@ -333,7 +329,7 @@ namespace SOLNOTEC.SDK.Platform
 		}
 		private CPLLCSDKDeviceButton HandlerButton() { return this._handler; }
 
-		private void Button(CPLLCSDKDeviceButton value)
+		private void HandlerButton(CPLLCSDKDeviceButton value)
 		{
 			this._handler = value;
 		}
@@ -391,7 +387,7 @@ namespace SOLNOTEC.SDK.Platform
 			this.Settings.hasTileOnly = true;
 			this.Settings.hasPin = false;
 
-			this.Button(new CPLLCSDKDeviceButton(this.Base, this.Button()));
+			this.HandlerButton(new CPLLCSDKDeviceButton(this.Base, this.Button()));
 			this.HandlerButton().establishAttributes(ApplyConfigurationItems);
 			this.HandlerButton().establishProperties();
 		}
@@ -408,7 +404,7 @@ namespace SOLNOTEC.SDK.Platform
 		{
 			onConsole?.Invoke($@"CPLLCSDKPairedButton({this.Button().Name}) => updateDevice()");
 
-			this.Button((SOLNOTECButtonDevice)(object)device);
+			this.Button((SOLNOTECButtonDevice)device);
 		}
 		#endregion
 
