@@ -2,10 +2,11 @@
  * Pairs a hub device (an appliance, a relay read as a binary sensor, or a button) with a handler
  * object that drives it on the control side. Each extension keeps the device and its handler in
  * private fields, reached through accessor methods: one pair named after the device, and a
- * Handler pair for the handler. Link gives the extension its name and passes the console and exception sinks to
- * the handler before linking it. On an apply that finds stateEntries empty, the handler sets up
- * its attributes, actions, events and initial state, after which the definition change is raised
- * and onApplied fires. Update, onInitialize and onUpdate are passed straight to the handler.
+ * Handler pair for the handler. Link gives the extension its name and passes the console and
+ * exception sinks to the handler before linking it. On an apply that finds stateEntries empty, the
+ * handler sets up its attributes, actions, events and initial state, after which the definition
+ * change is raised and onApplied fires. Update, onInitialize and onUpdate are passed straight to
+ * the handler.
  */
 using System;
 using SOLNOTEC.SDK.Device;
