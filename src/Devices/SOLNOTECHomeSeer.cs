@@ -7,8 +7,8 @@
  * lines for features some entity uses, and the event queue applies each value, re-reads that
  * feature and updates its entities, while an empty entry forces a full re-read. Commands and event
  * runs wait on their own queue and go out over the other client. linkGate serializes Link with
- * retries, refreshGate serializes table rebuilds, and Devices, Features and settleDevices are each
- * locked on their own for short reads and writes.
+ * retries, refreshGate serializes table rebuilds, and Devices, Features and announcedDevices are
+ * each locked on their own for short reads and writes.
  */
 using System;
 using System.Collections.Generic;
@@ -52,7 +52,7 @@ namespace SOLNOTEC.Devices
         private readonly object linkGate = new object();
         /// <summary>
         /// Held around refresh so a full pass from Link or retryPull and one from the event queue's
-        /// pollGuard never interleave their table updates.
+        /// rereadAll never interleave their table updates.
         /// </summary>
         private readonly object refreshGate = new object();
         /// <summary>
@@ -60,21 +60,21 @@ namespace SOLNOTEC.Devices
         /// itself and cleared by linkUp, so text left from a dropped connection is not joined to
         /// the next one.
         /// </summary>
-        private readonly StringBuilder codeBuilder = new StringBuilder();
+        private readonly StringBuilder lineBuilder = new StringBuilder();
         /// <summary>
         /// Ids already announced through onAdd; an id leaves this set only when publish replaces
         /// its device with one of another kind, so the replacement is announced again.
         /// </summary>
-        private readonly HashSet<string> settleDevices = new HashSet<string>();
+        private readonly HashSet<string> announcedDevices = new HashSet<string>();
         private SOLNOTECHttp http = null;                              // JSON (feature-values) channel
         /// <summary>
         /// Second client; the command queue sends through it.
         /// </summary>
-        private SOLNOTECHttp eventHttp = null;
+        private SOLNOTECHttp commandHttp = null;
         private SOLNOTECTcp tcp = null;                                // ASCII channel
         /// <summary>
         /// Holds "ref,value" lines from parse and empty strings from linkUp and polling; its
-        /// handler sendToEvent treats an empty entry as a request for a full re-read.
+        /// handler applyEvent treats an empty entry as a request for a full re-read.
         /// </summary>
         private PCQueue<string> events = null;                      // queued lines from the ASCII socket
         /// <summary>
@@ -87,7 +87,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private SOLNOTECTimer retryTimer = null;
         /// <summary>
-        /// One-shot timer armed by pollGuard after a failed full re-read; it calls polling after 60
+        /// One-shot timer armed by rereadAll after a failed full re-read; it calls polling after 60
         /// seconds.
         /// </summary>
         private SOLNOTECTimer checkTimer = null;
@@ -100,7 +100,7 @@ namespace SOLNOTEC.Devices
         private int httpPort = defaultPort;
         /// <summary>
         /// Set only by Dispose and never cleared, so after disposal Link returns false and
-        /// sendCommand, pollGuard and the socket handlers return early.
+        /// sendCommand, rereadAll and the socket handlers return early.
         /// </summary>
         private volatile bool stopping = false;
         /// <summary>
@@ -111,7 +111,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Backs isOnline; true from linkUp until linkDown or stop.
         /// </summary>
-        private volatile bool isPolling = false;
+        private volatile bool isConnected = false;
         /// <summary>
         /// Limits the ASCII-port warning to one per Link call.
         /// </summary>
@@ -128,7 +128,7 @@ namespace SOLNOTEC.Devices
         public string Password { get; private set; } = string.Empty;
 
         /// <summary>true while the ASCII socket is connected.</summary>
-        public override bool isOnline => isPolling;
+        public override bool isOnline => isConnected;
 
         /// <summary>device table keyed by HomeSeer device id.</summary>
         public Dictionary<string, IHomeSeerDevice> Devices { get; private set; } = new Dictionary<string, IHomeSeerDevice>();
@@ -170,14 +170,14 @@ namespace SOLNOTEC.Devices
             PCQueue<string> line = events;
             PCQueue<HomeSeerCommand> command = commands;
             SOLNOTECHttp server = http;
-            SOLNOTECHttp ev = eventHttp;
+            SOLNOTECHttp commandClient = commandHttp;
             tcp = null; retryTimer = null; checkTimer = null;
-            events = null; commands = null; http = null; eventHttp = null;
+            events = null; commands = null; http = null; commandHttp = null;
             // The device and feature tables are kept, so a later Link can match the rebuilt
             // devices to the existing entries by id.
-            validated = false; isPolling = false;
+            validated = false; isConnected = false;
             retry?.Dispose(); check?.Dispose(); link?.Dispose();
-            line?.Stop(false); command?.Stop(false); server?.Dispose(); ev?.Dispose();
+            line?.Stop(false); command?.Stop(false); server?.Dispose(); commandClient?.Dispose();
         }
 
         public void setConsole(Action<string> console)
@@ -189,7 +189,7 @@ namespace SOLNOTEC.Devices
             // concurrent stop cannot null it between the check and the use.
             SOLNOTECTcp link = tcp; if (link != null) { link.onConsole = console; }
             SOLNOTECHttp server = http; if (server != null) { server.onConsole = console; }
-            SOLNOTECHttp ev = eventHttp; if (ev != null) { ev.onConsole = console; }
+            SOLNOTECHttp commandClient = commandHttp; if (commandClient != null) { commandClient.onConsole = console; }
             foreach (IHomeSeerDevice device in snapshot())
             {
                 device.Device.onConsole = console;
@@ -331,13 +331,13 @@ namespace SOLNOTEC.Devices
                     SOLNOTECHttp feeds = server(Address, httpPort, 15, Username, Password);
                     SOLNOTECHttp poll = server(Address, httpPort, 10, Username, Password);
                     PCQueue<HomeSeerCommand> commandQueue = new PCQueue<HomeSeerCommand>("[SOLNOTECHomeSeerCommand]", ThreadPriority.Normal, 100);
-                    PCQueue<string> eventQueue = new PCQueue<string>("[SOLNOTECHomeSergEvent]", ThreadPriority.Normal, 500);
+                    PCQueue<string> eventQueue = new PCQueue<string>("[SOLNOTECHomeSeerEvent]", ThreadPriority.Normal, 500);
                     // The handlers capture these client instances rather than the fields, so each
                     // queue keeps its own client even after stop clears the fields.
                     commandQueue.onDequeued = next => sendCommand(next, poll);
-                    eventQueue.onDequeued = next => sendToEvent(next, feeds);
+                    eventQueue.onDequeued = next => applyEvent(next, feeds);
                     http = feeds;
-                    eventHttp = poll;
+                    commandHttp = poll;
                     commands = commandQueue;
                     events = eventQueue;
                     // Every known device is marked unavailable until the pass below publishes it
@@ -373,8 +373,8 @@ namespace SOLNOTEC.Devices
             // After stop or Dispose there is no client, and false ends any retry chain.
             if (link == null || stopping) { return false; }
             Nullable<bool> refused;
-            List<HomeSeerFeature> commandDevices;
-            List<HomeSeerFeature> features = pullFeatures(link, out refused, out commandDevices);
+            List<HomeSeerFeature> eventFeatures;
+            List<HomeSeerFeature> features = pullFeatures(link, out refused, out eventFeatures);
             if (features == null)
             {
                 // null only when the server did not answer
@@ -383,7 +383,7 @@ namespace SOLNOTEC.Devices
             // validated stops retryPull, and isLinked marks the server as reached.
             validated = true;
             isLinked = true;
-            rebuild(features, commandDevices);
+            rebuild(features, eventFeatures);
             // The socket opens only after the tables are built, so parse can already match its
             // first lines to devices.
             tcpLink();
@@ -391,11 +391,11 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>JSON feature-values read; null when nothing usable came back, refused stays null only without an answer.</summary>
-        private List<HomeSeerFeature> pullFeatures(SOLNOTECHttp link, out Nullable<bool> refused, out List<HomeSeerFeature> commandDevices)
+        private List<HomeSeerFeature> pullFeatures(SOLNOTECHttp link, out Nullable<bool> refused, out List<HomeSeerFeature> eventFeatures)
         {
             onConsole?.Invoke("[SOLNOTECHomeSeer|pullFeatures]");
             refused = null;
-            commandDevices = null;
+            eventFeatures = null;
             // First read: every feature with its current value.
             string body = link.getString(request("request=get_feature_values_json"), 1);
             if (!link.Answered)
@@ -487,8 +487,8 @@ namespace SOLNOTEC.Devices
                 }
                 // The events list is read on the same client; a null here does not fail the pull,
                 // and refresh then keeps the events it already has.
-                commandDevices = devices(link);
-                onConsole?.Invoke($"[HomeSeerFeature|pullFeatures]\nfeatures = {features.Count}, Using { usages.Count }, failed = {commandDevices?.Count}, isCentigrade = {isCentigrade}");
+                eventFeatures = pullEvents(link);
+                onConsole?.Invoke($"[SOLNOTECHomeSeer|pullFeatures]\nfeatures = {features.Count}, Using { usages.Count }, events = {eventFeatures?.Count}, isCentigrade = {isCentigrade}");
                 return features;
             }
             catch (Exception ex) { onException?.Invoke("[SOLNOTECHomeSeer|pullFeatures]", ex); }
@@ -497,17 +497,17 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>reads the HomeSeer events list; null when it cannot be read.</summary>
-        private List<HomeSeerFeature> devices(SOLNOTECHttp poll)
+        private List<HomeSeerFeature> pullEvents(SOLNOTECHttp link)
         {
-            onConsole?.Invoke("[SOLNOTECHomeSeer|devices]");
+            onConsole?.Invoke("[SOLNOTECHomeSeer|pullEvents]");
             try
             {
                 // Asks for the events matched by this property filter; HomeSeerFeature.ofEvent
                 // turns each entry into a feature and entries it rejects are skipped.
-                string body = poll.getString(request("request=get_events&type=property&trigger=6&search=Device_Type_Info"), 1);
+                string body = link.getString(request("request=get_events&type=property&trigger=6&search=Device_Type_Info"), 1);
                 // Every failure returns null rather than an empty list, which refresh reads as
                 // "keep the current events".
-                if (!poll.Succeeded) { return null; }
+                if (!link.Succeeded) { return null; }
                 bool invalid; string reason;
                 JObject root = parse(body, out invalid, out reason);
                 if (root == null) { return null; }
@@ -522,7 +522,7 @@ namespace SOLNOTEC.Devices
                 }
                 return result;
             }
-            catch (Exception ex) { onException?.Invoke("[SOLNOTECHomeSeer|devices]", ex); }
+            catch (Exception ex) { onException?.Invoke("[SOLNOTECHomeSeer|pullEvents]", ex); }
             return null;
         }
 
@@ -594,28 +594,28 @@ namespace SOLNOTEC.Devices
             // feature that lacks the codes 24 to 27, ranked by Array.IndexOf of its Access in the
             // two-entry array (ReadWrite 0, Read 1, any other value −1).
             HomeSeerFeature arming = features.FirstOrDefault(HomeSeerSecurity.isArming);
-            HomeSeerFeature selector = (arming == null) ? null : features.Where(f => !ReferenceEquals(f, arming) && !f.hasAny(new int[] { 24, 25, 26, 27 }))
+            HomeSeerFeature selector = (arming == null) ? null : features.Where(f => !ReferenceEquals(f, arming) && !f.hasAny(new int[] { HomeSeerUse.MotionActive, HomeSeerUse.MotionInactive, HomeSeerUse.ContactActive, HomeSeerUse.ContactInactive }))
                 .OrderBy(f => Array.IndexOf(new[] { HomeSeerDevice.Access.ReadWrite, HomeSeerDevice.Access.Read }, f.Access)).FirstOrDefault();
             if (arming != null) { result.Add(new HomeSeerSecurity(this, root, arming, selector, root.Name)); }
             // Every remaining feature gets a kind from kindOf; a feature mapped to null gets no
             // entity of its own.
-            List<Tuple<HomeSeerFeature, string>> devicePerFunction = features.Where(w => !ReferenceEquals(w, arming) && !ReferenceEquals(w, selector))
+            List<Tuple<HomeSeerFeature, string>> kinds = features.Where(w => !ReferenceEquals(w, arming) && !ReferenceEquals(w, selector))
                 .Select(w => Tuple.Create(w, kindOf(w, root)))
                 .Where(w => w.Item2 != null).ToList();
-            // resolved is true when any feature, of any kind, yields a reading.
-            bool resolved = features.Select(HomeSeerReadings.readingOf).Any(r => r != null);
+            // hasReadings is true when any feature, of any kind, yields a reading.
+            bool hasReadings = features.Select(HomeSeerReadings.readingOf).Any(r => r != null);
             HomeSeerFeature battery = features.FirstOrDefault(f => f.isBattery);
             // The primary reading is the first sensor-kind feature with a reading, ordered by
-            // methodOf.
-            HomeSeerFeature primary = devicePerFunction.Where(w => w.Item2 == "sensor").Select(w => w.Item1)
+            // sensorRank.
+            HomeSeerFeature primary = kinds.Where(w => w.Item2 == "sensor").Select(w => w.Item1)
                 .Where(w => HomeSeerReadings.readingOf(w) != null)
-                .OrderBy(methodOf).FirstOrDefault();
-            foreach (Tuple<HomeSeerFeature, string> selection in devicePerFunction)
+                .OrderBy(sensorRank).FirstOrDefault();
+            foreach (Tuple<HomeSeerFeature, string> selection in kinds)
             {
                 // A lone entity without a panel, or the root's own feature, takes the root name;
                 // otherwise the feature name is appended, so root "Hall" and feature "Motion" give
                 // "Hall::Motion".
-                string label = (devicePerFunction.Count == 1 && arming == null) || (selection.Item1 == root) ? root.Name : root.Name + "::" + selection.Item1.Name;
+                string label = (kinds.Count == 1 && arming == null) || (selection.Item1 == root) ? root.Name : root.Name + "::" + selection.Item1.Name;
                 if (selection.Item1 == primary)
                 {
                     // The primary feature becomes one HomeSeerReadings entity over all features
@@ -655,11 +655,11 @@ namespace SOLNOTEC.Devices
             }
             // When readings exist but none came from a sensor feature, an extra readings entity is
             // added; it takes the root name alone only when no other entity was built.
-            if (resolved && primary == null)
+            if (hasReadings && primary == null)
             {
-                result.Add(new HomeSeerReadings(this, root, features, devicePerFunction.Count == 0 && arming == null ? root.Name : root.Name + "::Sensor", null));
+                result.Add(new HomeSeerReadings(this, root, features, kinds.Count == 0 && arming == null ? root.Name : root.Name + "::Sensor", null));
             }
-            if (!resolved && primary == null)
+            if (!hasReadings && primary == null)
             {
                 // With no readings at all, every plain sensor gets the battery feature; battery is
                 // null when no feature has isBattery, and that null is passed on as it is.
@@ -669,7 +669,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>rank of a feature's sensor kind, used to choose the primary reading.</summary>
-        private static int methodOf(HomeSeerFeature w)
+        private static int sensorRank(HomeSeerFeature w)
         {
             object[] m = HomeSeerSensor.kindOf(w);
             // sensorMulti ranks 0, sensor-binary 1 and sensor-accumulator 2; a null or any other
@@ -684,10 +684,9 @@ namespace SOLNOTEC.Devices
         {
             Func<String[], Boolean> named = names => f.named(names);
             // The checks run top-down and the first match decides, so a feature with code 18 or 19
-            // is a lock whatever else it has; the integers are matched by has and hasAny as they
-            // stand.
-            if (f.hasAny(new int[] { 18, 19 })) { return "lock"; }
-            if (f.has(23)) { return "fan"; }
+            // is a lock whatever else it has.
+            if (f.hasAny(new int[] { HomeSeerUse.DoorLock, HomeSeerUse.DoorUnLock })) { return "lock"; }
+            if (f.has(HomeSeerUse.DimFan)) { return "fan"; }
             // a feature with a reading control is left to the readings
             if (f.Controls.Any(HomeSeerControl.isReadingControl)) { return null; }
             String[] valves = { "valve", "cmdNot-secure", "cmdAlarm" };
@@ -695,23 +694,23 @@ namespace SOLNOTEC.Devices
             // valveSibling lets a feature take the valve role when its root carries a valve name,
             // as long as it lacks codes 24 to 27 and has either no sensor kind or only
             // sensorMulti.
-            Boolean valveSibling = root?.named(valves) == true && !f.hasAny(new int[] { 24, 25, 26, 27 }) && ((m == null) || ((String)m[0] == "sensorMulti"));
+            Boolean valveSibling = root?.named(valves) == true && !f.hasAny(new int[] { HomeSeerUse.MotionActive, HomeSeerUse.MotionInactive, HomeSeerUse.ContactActive, HomeSeerUse.ContactInactive }) && ((m == null) || ((String)m[0] == "sensorMulti"));
             if (f.named(valves) || valveSibling)
             {
                 // A valve candidate without code 1 or 2 and without an inverted door control falls
                 // through to the checks below.
-                if (f.hasAny(new int[] { 1, 2 }) || f.Controls.Any(HomeSeerControl.isInvertedDoorControl)) { return "valve"; }
+                if (f.hasAny(new int[] { HomeSeerUse.On, HomeSeerUse.Off }) || f.Controls.Any(HomeSeerControl.isInvertedDoorControl)) { return "valve"; }
             }
             // Cover and shade both need code 1, 2 or 3 plus one of the names, which are passed to
             // named as they stand.
-            Boolean curtain = f.hasAny(new int[] { 1, 2, 3 });
+            Boolean curtain = f.hasAny(new int[] { HomeSeerUse.On, HomeSeerUse.Off, HomeSeerUse.Dim });
             if (curtain && named(new[] { "commandUp", "commandSIGMA<MS>UP", "commandUP" })) { return "cover"; }
             if (curtain && named(new[] { "commandALL<MS>OPEN", "shade", "commandALL<MS>OPENED", "commandCLOSE", "commandClose" })) { return "shade"; }
             // Without a matching name, code 3 alone makes a dimmer.
-            if (f.has(3)) { return "dimmer" ; }
-            if (f.hasAny(new int[] { 24, 25, 26, 27 })) { return "sensor"; }
+            if (f.has(HomeSeerUse.Dim)) { return "dimmer" ; }
+            if (f.hasAny(new int[] { HomeSeerUse.MotionActive, HomeSeerUse.MotionInactive, HomeSeerUse.ContactActive, HomeSeerUse.ContactInactive })) { return "sensor"; }
             // Code 1 or 2 makes a switch, unless a sensor kind was found for the feature.
-            if (f.hasAny(new int[] { 1, 2 })) { return m == null ? "switch" : "sensor"; }
+            if (f.hasAny(new int[] { HomeSeerUse.On, HomeSeerUse.Off })) { return m == null ? "switch" : "sensor"; }
             // A feature with no controls but a sensor kind is still a sensor; anything else gets
             // no entity.
             return (f.Controls.Count == 0 && m != null) ? "sensor" : null;
@@ -722,15 +721,15 @@ namespace SOLNOTEC.Devices
         //======================================================================
 
         /// <summary>merges a feature read into the tables under the refresh lock.</summary>
-        private void rebuild(List<HomeSeerFeature> features, List<HomeSeerFeature> devices)
+        private void rebuild(List<HomeSeerFeature> features, List<HomeSeerFeature> eventFeatures)
         {
-            onConsole?.Invoke($"[SOLNOTECHomeSeer|rebuild]\nfeatures = {features.Count}, devices = {devices?.Count}");
-            lock (refreshGate) { refresh(features, devices); }
+            onConsole?.Invoke($"[SOLNOTECHomeSeer|rebuild]\nfeatures = {features.Count}, events = {eventFeatures?.Count}");
+            lock (refreshGate) { refresh(features, eventFeatures); }
         }
 
-        private void refresh(List<HomeSeerFeature> features, List<HomeSeerFeature> devices)
+        private void refresh(List<HomeSeerFeature> features, List<HomeSeerFeature> eventFeatures)
         {
-            onConsole?.Invoke($"[SOLNOTECHomeSeer|rebuild]\nfeatures = {features.Count}, devices = {devices?.Count}");
+            onConsole?.Invoke($"[SOLNOTECHomeSeer|refresh]\nfeatures = {features.Count}, events = {eventFeatures?.Count}");
             // merge fresh features into the table and give devices the current feature instances
             Dictionary<string, HomeSeerFeature> indexed = features.GroupBy(feature => feature.Ref).ToDictionary(group => group.Key, group => group.First());
             lock (Features)
@@ -748,7 +747,7 @@ namespace SOLNOTEC.Devices
                     else { Features[feature.Ref] = feature; }
                 }
             }
-            bool beeped = false;
+            bool announced = false;
             HashSet<string> seen = new HashSet<string>();
             // Each root groups its Associated ids, resolved against this read only; ids absent
             // from the read are dropped, and a root with none resolved stands alone.
@@ -764,26 +763,26 @@ namespace SOLNOTEC.Devices
                 // again.
                 foreach (HomeSeerFeature m in resolved) { owned.Add(m.Ref); }
                 // featureOf swaps each feature of this read for the table instance merged above;
-                // beeped records whether any device was announced for the first time.
-                beeped = publish(featureOf(root), resolved.Select(featureOf).ToList(), seen) || beeped;
+                // announced records whether any device was announced for the first time.
+                announced = publish(featureOf(root), resolved.Select(featureOf).ToList(), seen) || announced;
             }
             // Features that belong to no root are published one by one, each as its own root.
             foreach (HomeSeerFeature single in features.Where(f => !owned.Contains(f.Ref)))
             {
-                beeped = publish(featureOf(single), new List<HomeSeerFeature> { featureOf(single) }, seen) || beeped;
+                announced = publish(featureOf(single), new List<HomeSeerFeature> { featureOf(single) }, seen) || announced;
             }
             // With an events list, every event becomes a fresh HomeSeerEvent; when the list could
             // not be read, the known events are counted as seen and refreshed instead, so a failed
             // events read does not mark them unavailable.
-            if (devices != null) { foreach (HomeSeerFeature device in devices) { beeped = publish(new HomeSeerEvent(this, device), seen) || beeped; } }
+            if (eventFeatures != null) { foreach (HomeSeerFeature eventFeature in eventFeatures) { announced = publish(new HomeSeerEvent(this, eventFeature), seen) || announced; } }
             else
             {
-                foreach (HomeSeerEvent config in snapshot().OfType<HomeSeerEvent>()) { seen.Add(config.DeviceId); config.update(); onUpdate?.Invoke(config.Device); }
+                foreach (HomeSeerEvent known in snapshot().OfType<HomeSeerEvent>()) { seen.Add(known.DeviceId); known.update(); onUpdate?.Invoke(known.Device); }
             }
             // devices not seen in this pass are marked unavailable
-            foreach (IHomeSeerDevice config in snapshot().Where(d => !seen.Contains(d.DeviceId))) { markUnavailable(config); }
+            foreach (IHomeSeerDevice unseen in snapshot().Where(d => !seen.Contains(d.DeviceId))) { markUnavailable(unseen); }
             // onEnd fires once per pass, and only when something was added.
-            if (beeped) { onEnd?.Invoke(); }
+            if (announced) { onEnd?.Invoke(); }
         }
 
         /// <summary>the current feature instance for a feature of a snapshot.</summary>
@@ -797,14 +796,14 @@ namespace SOLNOTEC.Devices
         private bool publish(HomeSeerFeature root, List<HomeSeerFeature> features, HashSet<string> ids)
         {
             onConsole?.Invoke($"[SOLNOTECHomeSeer|publish]\nroot = {root}, features = {features.Count}");
-            bool beeped = false;
+            bool announced = false;
             // create builds new entity objects on every pass; the publish overload below keeps the
             // stored one when an equivalent device already exists.
             foreach (IHomeSeerDevice device in create(root, features))
             {
-                beeped = publish(device, ids) || beeped;
+                announced = publish(device, ids) || announced;
             }
-            return beeped;
+            return announced;
         }
 
         /// <summary>adds or updates one device, true when it is announced for the first time.</summary>
@@ -820,12 +819,12 @@ namespace SOLNOTEC.Devices
                 // A change of entity type, or a relay turning into a valve or back, replaces the
                 // stored device: the old one is marked unavailable and dropped from both tables,
                 // so the new one is announced again.
-                if ((current.GetType() != device.GetType()) || (comparision(current) != comparision(device)))
+                if ((current.GetType() != device.GetType()) || (isValveRelay(current) != isValveRelay(device)))
                 {
                     onConsole?.Invoke($"[SOLNOTECHomeSeer|publish]\nid = {device.DeviceId}, {current.GetType().Name} -> {device.GetType().Name}");
                     markUnavailable(current);
                     lock (Devices) { Devices.Remove(device.DeviceId); }
-                    lock (settleDevices) { settleDevices.Remove(device.DeviceId); }
+                    lock (announcedDevices) { announcedDevices.Remove(device.DeviceId); }
                     current = null;
                 }
             }
@@ -843,9 +842,9 @@ namespace SOLNOTEC.Devices
             device.Device.members.AddRange(device.Features.Select(feature => feature.Ref));
             lock (Devices) { Devices[device.DeviceId] = device; }
             bool added;
-            // settleDevices keeps onAdd to one call per id, even if the device is stored again
+            // announcedDevices keeps onAdd to one call per id, even if the device is stored again
             // later.
-            lock (settleDevices) { added = settleDevices.Add(device.DeviceId); }
+            lock (announcedDevices) { added = announcedDevices.Add(device.DeviceId); }
             if (added)
             {
                 onAdd?.Invoke(device.Device);
@@ -855,7 +854,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>true for a relay that drives a valve.</summary>
-        private static bool comparision(IHomeSeerDevice device)
+        private static bool isValveRelay(IHomeSeerDevice device)
         {
             // Only a valve relay gives true; every other device, a plain relay included, gives
             // false.
@@ -998,11 +997,11 @@ namespace SOLNOTEC.Devices
             try
             {
                 if (stopping) { return; }
-                lock (codeBuilder) { codeBuilder.Clear(); }
+                lock (lineBuilder) { lineBuilder.Clear(); }
                 // log in on the ASCII interface when credentials are set
                 if (Username != string.Empty) { tcp?.Tx("Username=" + Username + "," + Password + "\r\n"); }
-                isPolling = true;
-                // The empty entry makes sendToEvent run a full re-read, so values that changed
+                isConnected = true;
+                // The empty entry makes applyEvent run a full re-read, so values that changed
                 // while the socket was down are picked up after every connect and reconnect.
                 events?.TryEnqueue(string.Empty);
             }
@@ -1015,7 +1014,7 @@ namespace SOLNOTEC.Devices
             try
             {
                 // isOnline drops even during Dispose; only the marking of devices is skipped then.
-                isPolling = false;
+                isConnected = false;
                 if (stopping) { return; }
                 foreach (IHomeSeerDevice device in snapshot()) { markUnavailable(device); }
             }
@@ -1027,7 +1026,7 @@ namespace SOLNOTEC.Devices
         {
             if ((bytes == null) || (bytes.Length == 0)) { return; }
             List<string> lines = new List<string>();
-            lock (codeBuilder)
+            lock (lineBuilder)
             {
                 string text = Encoding.UTF8.GetString(bytes);
                 for (int i = 0; i < text.Length; i++)
@@ -1039,10 +1038,10 @@ namespace SOLNOTEC.Devices
                     // the line still ends at the next CR or LF.
                     if ((c == '\r') || (c == '\n'))
                     {
-                        if (codeBuilder.Length > 0) { lines.Add(codeBuilder.ToString()); }
-                        codeBuilder.Clear();
+                        if (lineBuilder.Length > 0) { lines.Add(lineBuilder.ToString()); }
+                        lineBuilder.Clear();
                     }
-                    else if (codeBuilder.Length < 4096) { codeBuilder.Append(c); } // safety against a flood
+                    else if (lineBuilder.Length < 4096) { lineBuilder.Append(c); } // safety against a flood
                 }
             }
             // Lines are parsed after the lock is released, in the order they arrived.
@@ -1060,26 +1059,26 @@ namespace SOLNOTEC.Devices
                 // lines and refs that no device uses are dropped.
                 string[] values = line.Split(',');
                 if (values.Length < 3 || values[0] != "ST") { return; }
-                string fileBase = values[1].Trim();
-                if (snapshot(fileBase).Count > 0) { events?.TryEnqueue(fileBase + "," + values[2].Trim()); }
+                string featureRef = values[1].Trim();
+                if (snapshot(featureRef).Count > 0) { events?.TryEnqueue(featureRef + "," + values[2].Trim()); }
             }
             catch (Exception ex) { onException?.Invoke("[SOLNOTECHomeSeer|parse]", ex); }
         }
 
         /// <summary>applies one "ref,value" line and re-reads that feature; an empty line re-reads everything.</summary>
-        private void sendToEvent(string next, SOLNOTECHttp poll)
+        private void applyEvent(string next, SOLNOTECHttp feeds)
         {
-            onConsole?.Invoke($"[SOLNOTECHomeSeer|sendToEvent]\nevent = \"{next}\"");
+            onConsole?.Invoke($"[SOLNOTECHomeSeer|applyEvent]\nevent = \"{next}\"");
             try
             {
                 // Empty entries from linkUp and polling start a full re-read instead.
-                if (next == string.Empty) { pollGuard(poll); return; }
+                if (next == string.Empty) { rereadAll(feeds); return; }
                 int separator = next.IndexOf(',');
                 // Example: "1234,100" gives ref "1234" and value 100; an entry without a comma is
                 // a bare ref, and it is only re-read.
-                string fileBase = (separator < 0) ? next : next.Substring(0, separator);
+                string featureRef = (separator < 0) ? next : next.Substring(0, separator);
                 HomeSeerFeature feature;
-                lock (Features) { Features.TryGetValue(fileBase, out feature) ; }
+                lock (Features) { Features.TryGetValue(featureRef, out feature) ; }
                 // Refs unknown to the feature table are ignored.
                 if (feature == null) { return; }
                 // The invariant culture reads "21.5" as 21.5 whatever the system culture; a value
@@ -1093,9 +1092,9 @@ namespace SOLNOTEC.Devices
                 // too; security panels read nothing else.
                 if (affected.Count > 0)
                 {
-                    string body = poll.getString(request("request=get_feature_values_json&ref_filter=" + Uri.EscapeDataString(fileBase)), 1);
+                    string body = feeds.getString(request("request=get_feature_values_json&ref_filter=" + Uri.EscapeDataString(featureRef)), 1);
                     bool invalid; string reason;
-                    JObject root = poll.Succeeded ? parse(body, out invalid, out reason) : null;
+                    JObject root = feeds.Succeeded ? parse(body, out invalid, out reason) : null;
                     JArray devices = root?["Devices"] as JArray;
                     HomeSeerFeature updated = HomeSeerFeature.parse(devices?.FirstOrDefault() as JObject);
                     // A failed or empty re-read keeps the value already set from the socket line.
@@ -1108,18 +1107,18 @@ namespace SOLNOTEC.Devices
                     device.update(); onUpdate?.Invoke(device.Device);
                 }
             }
-            catch (Exception ex) { onException?.Invoke("[SOLNOTECHomeSeer|sendToEvent]", ex); }
+            catch (Exception ex) { onException?.Invoke("[SOLNOTECHomeSeer|applyEvent]", ex); }
         }
 
         /// <summary>re-reads all features; on failure tries again after a minute.</summary>
-        private void pollGuard(SOLNOTECHttp poll)
+        private void rereadAll(SOLNOTECHttp feeds)
         {
-            onConsole?.Invoke("[SOLNOTECHomeSeer|pollGuard]");
+            onConsole?.Invoke("[SOLNOTECHomeSeer|rereadAll]");
             if (stopping) { return; }
-            Nullable<bool> refused; List<HomeSeerFeature> commandDevices;
+            Nullable<bool> refused; List<HomeSeerFeature> eventFeatures;
             // A full read on the event queue's client; on success it rebuilds the tables as a
             // first link does, but it does not reopen the socket.
-            List<HomeSeerFeature> features = pullFeatures(poll, out refused, out commandDevices);
+            List<HomeSeerFeature> features = pullFeatures(feeds, out refused, out eventFeatures);
             if (features == null)
             {
                 // On failure a one-shot 60-second timer calls polling, which queues another empty
@@ -1129,7 +1128,7 @@ namespace SOLNOTEC.Devices
                 checkTimer = new SOLNOTECTimer(polling, 60, false, false);
                 return;
             }
-            rebuild(features, commandDevices);
+            rebuild(features, eventFeatures);
         }
 
         /// <summary>logs an address fault reported by the socket.</summary>
