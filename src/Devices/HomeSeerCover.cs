@@ -35,7 +35,7 @@ namespace SOLNOTEC.Devices
 
             /* A garage door, or a cover with no dim range, has no measured
                position. */
-            HomeSeerControl range = feature.control(3);
+            HomeSeerControl range = feature.control(HomeSeerUse.Dim);
             // Position needs a dim control (use 3) whose range end is above its start, and it
             // never applies to a garage door.
             hasPosition = !garage && range != null && range.isRange && range.RangeEnd > range.RangeStart;
@@ -104,7 +104,7 @@ namespace SOLNOTEC.Devices
                 /* The state from the status text when the device words its own,
                    by the off controls value otherwise. */
                 string status = (Main.Status ?? string.Empty).ToLowerInvariant();
-                HomeSeerControl off = Main.control(2);
+                HomeSeerControl off = Main.control(HomeSeerUse.Off);
                 // Opening and closing are tested before open and closed, because "opening" also
                 // contains "open". With none of these words, a value equal to the off control's
                 // value, or to 0, means closed.
@@ -145,7 +145,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("HomeSeerCover setOpen() " + ID);
             // An open or opening label, else use 1, gives the open value. Without either, only a
             // positioned cover is sent to its range end, and otherwise nothing is sent.
-            HomeSeerControl open = control("open", "opening") ?? Main.control(1);
+            HomeSeerControl open = control("open", "opening") ?? Main.control(HomeSeerUse.On);
             if (open != null) { Owner.command(this, Main, open.Value); return; }
             if (hasPosition) Owner.command(this, Main, positionScale.deviceMax);
         }
@@ -154,7 +154,7 @@ namespace SOLNOTEC.Devices
         public override void setClose()
         {
             onConsole?.Invoke("HomeSeerCover setClose() " + ID);
-            HomeSeerControl close = control("closed", "closing") ?? Main.control(2);
+            HomeSeerControl close = control("closed", "closing") ?? Main.control(HomeSeerUse.Off);
             // Close always sends a value: that of a closed or closing label, else of use 2, else
             // 0.
             Owner.command(this, Main, close != null ? close.Value : 0);

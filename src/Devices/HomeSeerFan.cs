@@ -41,11 +41,11 @@ namespace SOLNOTEC.Devices
             HomeSeerDevice.establish(this, owner, feature, name);
 
             /* The speed range from the feature when it has it. */
-            HomeSeerControl cpll = feature.control(23);
-            // Use 23 names the speed control. Without a range, the device span 1 to 99 is assumed,
-            // and a start below 1 is raised to 1.
-            double min = cpll != null && cpll.isRange ? Math.Max(1, cpll.RangeStart) : 1;
-            double max = cpll != null && cpll.isRange ? cpll.RangeEnd : 99;
+            HomeSeerControl speedControl = feature.control(HomeSeerUse.DimFan);
+            // Without a range, the device span 1 to 99 is assumed, and a start below 1 is raised
+            // to 1.
+            double min = speedControl != null && speedControl.isRange ? Math.Max(1, speedControl.RangeStart) : 1;
+            double max = speedControl != null && speedControl.isRange ? speedControl.RangeEnd : 99;
 
             /* Whole step counts of the device range are exact, anything wider
                a wide step count spread only over that range. */
@@ -62,7 +62,7 @@ namespace SOLNOTEC.Devices
                 // An end below the start also falls here, and Math.Max(max, 3) then yields 1, 2
                 // and 3.
                 for (int step = 1; step <= cWideSteps; step++)
-                    _steps.Add(Math.Round(Math.Max(max, 3) * step / (double) cWideSteps));
+                    _steps.Add(Math.Round(Math.Max(max, 3) * step / cWideSteps));
             }
 
             hasSetSpeed = true;
@@ -147,7 +147,7 @@ namespace SOLNOTEC.Devices
         public override void setClose()
         {
             onConsole?.Invoke("HomeSeerFan setClose() " + ID);
-            HomeSeerControl on = Main.control(1) ?? Main.control(4);
+            HomeSeerControl on = Main.control(HomeSeerUse.On) ?? Main.control(HomeSeerUse.OnAlternate);
             // Use 1, or else use 4, supplies the on value; with neither, the top step is sent.
             Owner.command(this, Main, on != null ? on.Value : _steps.Last());
         }
@@ -156,7 +156,7 @@ namespace SOLNOTEC.Devices
         public override void setOpen()
         {
             onConsole?.Invoke("HomeSeerFan setOpen() " + ID);
-            HomeSeerControl off = Main.control(2);
+            HomeSeerControl off = Main.control(HomeSeerUse.Off);
             Owner.command(this, Main, off != null ? off.Value : 0);
         }
 

@@ -35,14 +35,14 @@ namespace SOLNOTEC.Devices
 
         /* Lower-case words matched against names, types, labels and keys. */
         public const string cStatus = "status";
-        public const string cStatusAlt = "momentary";
-        public const string cStatusAltSwitch = "push button";
+        public const string cMomentary = "momentary";
+        public const string cPushButton = "push button";
         public const string cOpen = "open";
         public const string cClose = "close";
         public const string cAttributeTitle = "title";
-        public const string cAttributeTTitle = "track";
-        public const string cAttributeTStatus = "now playing";
-        public const string cAttributeAlbumArtist = "artist";
+        public const string cAttributeTrack = "track";
+        public const string cAttributeNowPlaying = "now playing";
+        public const string cAttributeArtist = "artist";
         public const string cAttributeAlbum = "album";
 
         #endregion

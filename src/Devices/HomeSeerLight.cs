@@ -36,13 +36,13 @@ namespace SOLNOTEC.Devices
             HomeSeerDevice.establish(this, owner, feature, name);
 
             /* A dimming light takes its range from its dim control. */
-            HomeSeerControl cpll = feature.control(3);
-            // Use 3 names the dim control. Only a range with an end above its start replaces the
-            // defaults, and a start below 1 is raised to 1.
-            if (cpll != null && cpll.isRange && cpll.RangeEnd > cpll.RangeStart)
+            HomeSeerControl dim = feature.control(HomeSeerUse.Dim);
+            // Only a range with an end above its start replaces the defaults, and a start below 1
+            // is raised to 1.
+            if (dim != null && dim.isRange && dim.RangeEnd > dim.RangeStart)
             {
-                RangeStart = Math.Max(1, cpll.RangeStart);
-                RangeEnd = cpll.RangeEnd;
+                RangeStart = Math.Max(1, dim.RangeStart);
+                RangeEnd = dim.RangeEnd;
             }
 
             isDimmable = true;
@@ -119,7 +119,7 @@ namespace SOLNOTEC.Devices
         public override void setOn()
         {
             onConsole?.Invoke("HomeSeerLight setOn() " + ID);
-            HomeSeerControl on = Main.control(1) ?? Main.control(4);
+            HomeSeerControl on = Main.control(HomeSeerUse.On) ?? Main.control(HomeSeerUse.OnAlternate);
             // On sends the value of use 1, else use 4, else the full range end.
             Owner.command(this, Main, on != null ? on.Value : RangeEnd);
         }
@@ -128,7 +128,7 @@ namespace SOLNOTEC.Devices
         public override void setOff()
         {
             onConsole?.Invoke("HomeSeerLight setOff() " + ID);
-            HomeSeerControl off = Main.control(2);
+            HomeSeerControl off = Main.control(HomeSeerUse.Off);
             Owner.command(this, Main, off != null ? off.Value : 0);
         }
 

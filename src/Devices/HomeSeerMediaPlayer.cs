@@ -33,13 +33,13 @@ namespace SOLNOTEC.Devices
 				HomeSeerDevice.establish(this, owner, root, name);
 				/* determine supported features */
 				/* transport controls */
-				hasPlay = this.control(new int[] { 5 }) != null;
-				hasPause = this.control(new int[] { 6 }) != null;
-				hasStop = this.control(new int[] { 7 }) != null;
+				hasPlay = this.control(new int[] { HomeSeerUse.Play }) != null;
+				hasPause = this.control(new int[] { HomeSeerUse.Pause }) != null;
+				hasStop = this.control(new int[] { HomeSeerUse.Stop }) != null;
 				// Codes are tried in order across all features, so a code 31 on any feature wins
 				// over an 8. setNext uses the same order, so the flag and the command agree.
-				hasNext = this.control(new int[] { 31, 8 }) != null;	/* NEXT */
-				hasPrevious = this.control(new int[] { 32, 9 }) != null;	/* PREVIOUS */
+				hasNext = this.control(new int[] { HomeSeerUse.Next, HomeSeerUse.Forward }) != null;	/* NEXT */
+				hasPrevious = this.control(new int[] { HomeSeerUse.Previous, HomeSeerUse.Rewind }) != null;	/* PREVIOUS */
 				// Set regardless of which transport flags were found.
 				canControl = true;   /* supporting control in this driver */
 				update();
@@ -71,7 +71,7 @@ namespace SOLNOTEC.Devices
 			public static bool isPlayer(List<HomeSeerFeature> features)
             {
 				/* loop candidates */
-				return features.Any(feature => new int[] { 5, 6, 7, 8, 9, 31, 32 }.Any(controlCode => feature.control(controlCode) != null));
+				return features.Any(feature => new int[] { HomeSeerUse.Play, HomeSeerUse.Pause, HomeSeerUse.Stop, HomeSeerUse.Forward, HomeSeerUse.Rewind, HomeSeerUse.Next, HomeSeerUse.Previous }.Any(controlCode => feature.control(controlCode) != null));
 			}
 			/* support for checking control code support */
 			private Tuple<HomeSeerFeature, HomeSeerControl> control(int[] controls)
@@ -121,18 +121,18 @@ namespace SOLNOTEC.Devices
 					/* refresh last-seen timestamp */
 					lastSeen = DateTime.Now;
 					/* use feature 1 (STATUS) to determine stage and state */
-					var status = (this.keyed(1, new string[] { HomeSeerFeature.cStatus }) ?? this.control(new int[] { 5, 6, 7 })?.Item1)?.Status ?? string.Empty;
+					var status = (this.keyed(1, new string[] { HomeSeerFeature.cStatus }) ?? this.control(new int[] { HomeSeerUse.Play, HomeSeerUse.Pause, HomeSeerUse.Stop })?.Item1)?.Status ?? string.Empty;
 					/* convert to lower case */
 					var stageOrStatus = status.ToLowerInvariant();
 					/* save play state */
 					state = stageOrStatus.Contains("play") ? SOLNOTECMediaPlayerState.cMediaStatePlaying :
 							stageOrStatus.Contains("pau") ? SOLNOTECMediaPlayerState.cMediaStatePaused : SOLNOTECMediaPlayerState.cMediaStateStopped;
                     /* acquire media content information - title/show/album */
-                    title = this.keyed(10, new string[] { HomeSeerFeature.cAttributeTitle, HomeSeerFeature.cAttributeTTitle, HomeSeerFeature.cAttributeTStatus })?.Status ?? string.Empty;
+                    title = this.keyed(10, new string[] { HomeSeerFeature.cAttributeTitle, HomeSeerFeature.cAttributeTrack, HomeSeerFeature.cAttributeNowPlaying })?.Status ?? string.Empty;
 					// keyed first looks, in feature order, for a feature with the given API number
 					// and one of the keys, and only then for any feature named by a key. A missing
 					// feature gives an empty string.
-					show = this.keyed(9, new string[] { HomeSeerFeature.cAttributeAlbumArtist })?.Status ?? string.Empty;
+					show = this.keyed(9, new string[] { HomeSeerFeature.cAttributeArtist })?.Status ?? string.Empty;
 					// The media kind is unknown only when the player is stopped with an empty
 					// title; otherwise it is music.
 					album = this.keyed(8, new string[] { HomeSeerFeature.cAttributeAlbum })?.Status ?? string.Empty;
@@ -164,28 +164,28 @@ namespace SOLNOTEC.Devices
             {
                 // When no feature offers code 5, nothing is sent; the other transport requests
                 // behave the same way for their codes.
-                command("setPlay", new int[] { 5 });
+                command("setPlay", new int[] { HomeSeerUse.Play });
             }
 			/* pause transport control */
 			public override void setPause()
 			{
-				command("setPause", new int[] { 6 });
+				command("setPause", new int[] { HomeSeerUse.Pause });
 			}
 			/* stop transport control */
 			public override void setStop()
 			{
-				command("setStop", new int[] { 7 });
+				command("setStop", new int[] { HomeSeerUse.Stop });
 			}
 			/* next track transport control */
 			public override void setNext()
 			{
 				// Tries 31 before 8, the same order hasNext was set with.
-				command("setNext", new int[] { 31, 8 });
+				command("setNext", new int[] { HomeSeerUse.Next, HomeSeerUse.Forward });
 			}
 			/* previous track transport control */
 			public override void setPrevious()
 			{
-				command("setPrevious", new int[] { 32, 9 });
+				command("setPrevious", new int[] { HomeSeerUse.Previous, HomeSeerUse.Rewind });
 			}
         }
 }

@@ -35,7 +35,7 @@ namespace SOLNOTEC.Devices
                 HomeSeerDevice.establish(this, owner, feature, name);
 				// Momentary when the feature carries one of the status names or the lower-cased
 				// device name contains cStatus; otherwise on/off.
-				Category = (feature.named(HomeSeerFeature.cStatus, HomeSeerFeature.cStatusAlt, HomeSeerFeature.cStatusAltSwitch) || name.ToLowerInvariant().Contains(HomeSeerFeature.cStatus)) ? SOLNOTECSwitchCat.cSwitchCatMomentary : SOLNOTECSwitchCat.cSwitchCatOnOff;
+				Category = (feature.named(HomeSeerFeature.cStatus, HomeSeerFeature.cMomentary, HomeSeerFeature.cPushButton) || name.ToLowerInvariant().Contains(HomeSeerFeature.cStatus)) ? SOLNOTECSwitchCat.cSwitchCatMomentary : SOLNOTECSwitchCat.cSwitchCatOnOff;
 				// Runs after isValve is set, since onState reads it through onOffControl.
 				update();
 				/* declare complete */
