@@ -67,7 +67,7 @@ namespace SOLNOTEC.Devices
 					/* retrieve the control state text */
 					var status = (Main.Status ?? string.Empty).ToLowerInvariant();
 					/* retrieve the declared locked state */
-					var lockControl = Main.control(18);                     /* declared locked state */
+					var lockControl = Main.control(HomeSeerUse.DoorLock);      /* declared locked state */
 					// The unlocked text test must run first, because "unlocked" also contains
 					// "locked": "Unlocked" gives false and "Locked" gives true. When neither word
 					// appears and control 18 is missing, isOn and state keep their previous
@@ -97,16 +97,16 @@ namespace SOLNOTEC.Devices
             {
                 onConsole?.Invoke($@"HomeSeer Lock::setLock for #{ID}");
                 // Without a control 18 the request sends nothing.
-                var Lock = Main.control(18);
-                if (Lock != null) Owner.command(this, Main, Lock.Value);					
+                var lockControl = Main.control(HomeSeerUse.DoorLock);
+                if (lockControl != null) Owner.command(this, Main, lockControl.Value);					
             }
             /* declared unlocked state control */
             public override void setUnlock()
             {
                 onConsole?.Invoke($@"HomeSeer Lock::setUnlock for #{ID}");
                 // Without a control 19 the request sends nothing.
-                var Unlock = Main.control(19);
-                if (Unlock != null) Owner.command(this, Main, Unlock.Value);
+                var unlockControl = Main.control(HomeSeerUse.DoorUnLock);
+                if (unlockControl != null) Owner.command(this, Main, unlockControl.Value);
             }
             /* approximation to locked state from being open */
             public override void setClose() => setLock();

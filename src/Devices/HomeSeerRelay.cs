@@ -36,7 +36,7 @@ namespace SOLNOTEC.Devices
 				// Momentary when the feature carries one of the status names or the lower-cased
 				// device name contains cStatus; otherwise on/off.
 				Category = (feature.named(HomeSeerFeature.cStatus, HomeSeerFeature.cMomentary, HomeSeerFeature.cPushButton) || name.ToLowerInvariant().Contains(HomeSeerFeature.cStatus)) ? SOLNOTECSwitchCat.cSwitchCatMomentary : SOLNOTECSwitchCat.cSwitchCatOnOff;
-				// Runs after isValve is set, since onState reads it through onOffControl.
+				// Runs after isValve is set, since onState reads it through offControl.
 				update();
 				/* declare complete */
 				isInitialized = true;
@@ -99,21 +99,21 @@ namespace SOLNOTEC.Devices
 			/* seperate open state calculation - viariable to value exclusion on binary feature */
 			protected virtual bool? onState()
             {
-				var OffControl = onOffControl();
+				var off = offControl();
 				// For example, with an off control of value 0 and a feature value of 255, the
 				// relay is on. With no off control, any nonzero value counts as on.
-				return Main.Value != (OffControl != null ? OffControl.Value : 0);
+				return Main.Value != (off != null ? off.Value : 0);
 			}
 			/* offered close-state controls - open-state controls */
 			private HomeSeerControl onControl()
             {
 				/* acquires the native-claimed control */
-				var on = Main.control(1);
+				var on = Main.control(HomeSeerUse.On);
 				/* if not available */
 				if (on == null)
                 {
 					/* acquires the alternative-claimed control */
-					on = Main.control(4);					
+					on = Main.control(HomeSeerUse.OnAlternate);					
 					/* if not available */
 					if (on == null)
                     {
@@ -128,10 +128,10 @@ namespace SOLNOTEC.Devices
 				return on;
 			}				
 			/* offered open-state controls - close-state controls */
-			private HomeSeerControl onOffControl()
+			private HomeSeerControl offControl()
 			{
 				/* acquires the native-claimed control */
-				var off = Main.control(2);
+				var off = Main.control(HomeSeerUse.Off);
 				/* if not available */
 				if (off == null)
 				{
@@ -159,10 +159,10 @@ namespace SOLNOTEC.Devices
 				onConsole?.Invoke($@"{this.GetType().Name}::setOpen for #{ID} where isReadOnly is {isReadOnly}");
 				/* open not supported on read only */
 				if (isReadOnly) return;
-				var offControl = onOffControl();
+				var off = offControl();
 				// This always sends a command, falling back to 0.0 when there is no off control,
 				// which matches the zero that onState treats as off.
-				Owner.command(this, Main, offControl != null ? offControl.Value : 0.0);
+				Owner.command(this, Main, off != null ? off.Value : 0.0);
 			}
     }
 }
