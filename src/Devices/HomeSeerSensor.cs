@@ -61,43 +61,43 @@ namespace SOLNOTEC.Devices
             isReadOnly          = true;
 
             // kindOf returns null when nothing matches, and the sensor then becomes Door/Window.
-            var ks  = kindOf(feature) ?? kindOf("Door/Window");
-            Kind                = (string)ks[0];
-            TextOn              = (string)ks[4];
-            TextOff             = (string)ks[5];
-            detectors           = (string[])ks[3];
+            var row = kindOf(feature) ?? kindOf("Door/Window");
+            Kind                = (string)row[0];
+            TextOn              = (string)row[4];
+            TextOff             = (string)row[5];
+            onWords             = (string[])row[3];
 
-            ks_                 = ks;
+            kindRow             = row;
 
             update();
         }
 
-        private object[]    ks_;
-        private string[]    detectors;
+        private object[]    kindRow;
+        private string[]    onWords;
 
         /// <summary>
         /// Uses First, so an unknown name throws; it is only called with names present in Kinds.
         /// </summary>
         private static object[] kindOf(string k)
         {
-            return Kinds.First(ks => ks[0].Equals(k));
+            return Kinds.First(row => row[0].Equals(k));
         }
         public  static object[] kindOf(HomeSeerFeature f)
         {
-            if (f.hasAny(24, 25))  // M-: on -> Motion detected!
+            if (f.hasAny(HomeSeerUse.MotionActive, HomeSeerUse.MotionInactive))  // on -> Motion detected!
                 return kindOf("Motion");
 
-            if (f.hasAny(26, 27))   // O+: on -> Open -> alarm
+            if (f.hasAny(HomeSeerUse.ContactActive, HomeSeerUse.ContactInactive))   // on -> Open -> alarm
                 return kindOf("Door/Window");
 
             // Visible control labels are joined with commas, or the status is used when there are
             // no controls.
-            var n               = f.Controls.Count > 0 ? string.Join(",", f.Controls.Where(c => c.isVisible).Select(c => c.Label)) : f.Status;
+            var labels          = f.Controls.Count > 0 ? string.Join(",", f.Controls.Where(c => c.isVisible).Select(c => c.Label)) : f.Status;
             // Surrounding commas let whole entries match: labels "Open,Closed" give
             // ",open,closed,", which matches the Contact row's "Open" before the Door/Window row
             // is reached.
-            var t   /* tone */  = "," + (n ?? string.Empty).ToLowerInvariant() + ",";
-            return Kinds.FirstOrDefault(ks =>   ((string[] )ks[1]).Any(s => t.Contains("," + s.ToLowerInvariant() + ",")));
+            var text            = "," + (labels ?? string.Empty).ToLowerInvariant() + ",";
+            return Kinds.FirstOrDefault(row =>  ((string[] )row[1]).Any(s => text.Contains("," + s.ToLowerInvariant() + ",")));
         }
 
         public void addBattery(HomeSeerFeature battery)
@@ -125,26 +125,26 @@ namespace SOLNOTEC.Devices
 
         protected override bool? onState()
         {
-            return detectors != null ? stateOf(Main, ks_) : null;
+            return onWords != null ? stateOf(Main, kindRow) : null;
         }
-        public  static bool? stateOf(HomeSeerFeature f, object[] k)
+        public  static bool? stateOf(HomeSeerFeature f, object[] row)
         {
             // Only the whole status is compared, so "Motion Detected" matches neither "motion" nor
             // "detected" and falls through to the value checks below.
             var state   = "," + (f.Status ?? string.Empty).ToLowerInvariant() + ",";
-            var falses  = (string[])k[2];
-            var trues   = (string[])k[3];
+            var falses  = (string[])row[2];
+            var trues   = (string[])row[3];
             // False words are tested first, so a status matching both lists reads as false;
             // Presence status "Away" gives false.
             if (falses.Any(s => state.Contains("," + s.ToLowerInvariant() + ","))) return false;
             if (trues .Any(s => state.Contains("," + s.ToLowerInvariant() + ","))) return true ;
             
-            var cf      =  f.control(2) ?? f.control(25) ?? f.control(27);
-            var ct      =  f.control(1) ?? f.control(24) ?? f.control(26);
+            var off     =  f.control(HomeSeerUse.Off) ?? f.control(HomeSeerUse.MotionInactive) ?? f.control(HomeSeerUse.ContactInactive);
+            var on      =  f.control(HomeSeerUse.On) ?? f.control(HomeSeerUse.MotionActive) ?? f.control(HomeSeerUse.ContactActive);
             // An off control wins over an on control: state is on whenever the value differs from
             // the off control's Value; with neither, any non-zero value is on.
-            if  (cf != null) return f.Value != cf.Value;
-            if  (ct != null) return f.Value == ct.Value;
+            if  (off != null) return f.Value != off.Value;
+            if  (on != null) return f.Value == on.Value;
             return f.Value != 0;
         }
     }
