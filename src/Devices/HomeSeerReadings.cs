@@ -3,7 +3,7 @@
  * into a quantity key, first by API number and device type, then by a numeric status plus its name
  * and unit suffix, so matching features can be held in reads under that key. update refreshes
  * availability and turns the Binary feature into an on or off state. It then sets each quantity's
- * has-flag from reads and copies, rounds or clamps the value. batteryOf and references shape the
+ * has-flag from reads and copies, rounds or clamps the value. batteryOf and unitOf shape the
  * battery and pressure values, and isEmpty tells whether any reading is held at all.
  */
 using SOLNOTEC.BaseClass;
@@ -40,7 +40,7 @@ namespace SOLNOTEC.Devices
 			/// <summary>
 			/// Passed with the binary feature to HomeSeerSensor.stateOf on each update.
 			/// </summary>
-			private object[] cData;
+			private object[] _kindRow;
 			/* constructors */
 			public HomeSeerReadings(SOLNOTECHomeSeer owner, HomeSeerFeature root, List<HomeSeerFeature> features, string name, HomeSeerFeature primary)
 			{
@@ -52,9 +52,9 @@ namespace SOLNOTEC.Devices
 					if (key != null && !reads.ContainsKey(key)) reads[key] = feature;
 				}
 				/* the primary feature gives the binary state when it has a sensor kind */
-				cData = primary == null ? null : HomeSeerSensor.kindOf(primary);
-				Binary = cData != null ? primary : null;
-				Kind = (string)cData?[0] switch
+				_kindRow = primary == null ? null : HomeSeerSensor.kindOf(primary);
+				Binary = _kindRow != null ? primary : null;
+				Kind = (string)_kindRow?[0] switch
 				{
 					"Contact" or "Door/Window" => "contactClosure",
 					"Motion" or "Presence" => "occupancy",
@@ -111,7 +111,7 @@ namespace SOLNOTEC.Devices
                 if (f == null || f.isEvent || f.Controls.Count > 0 || HomeSeerSensor.kindOf(f) != null)
                     return null;
                 /* meter class identified by device type */
-                if (f.Api == 256)
+                if (f.Api == HomeSeerFeature.cApiEnergy)
                 {
                     /* test for energy readings */
                     switch (f.DeviceType)
@@ -127,7 +127,7 @@ namespace SOLNOTEC.Devices
                     }
                 }
                 /* sensor class distinguished by subtype */
-                if (f.Api == 16 && f.DeviceType == 2)
+                if (f.Api == HomeSeerFeature.cApiThermostat && f.DeviceType == 2)
                 {
                     /* subtype 5 is humidity, all others temperature */
                     if (f.SubType != 5) return HomeSeerSensor.KEY_TEMPERATURE;
@@ -178,9 +178,8 @@ namespace SOLNOTEC.Devices
 			/* checks if the reading is empty of interest */
 			public bool isEmpty
             {
-				// All with an always-false test holds only for an empty collection, so isEmpty is
-				// true only when there is no Binary feature and reads holds nothing.
-				get => Binary == null && reads.Keys.All(_key => false);
+				// True only when there is no Binary feature and reads holds nothing.
+				get => Binary == null && reads.Count == 0;
             }
 			/* update instance data from connected device */
 			public void update()
@@ -194,7 +193,7 @@ namespace SOLNOTEC.Devices
 					if (Binary != null)
 					{
 						// A null result leaves isOn and state as they were.
-						var active = HomeSeerSensor.stateOf(Binary, cData);
+						var active = HomeSeerSensor.stateOf(Binary, _kindRow);
 						if (active.HasValue)
 						{
 							/* tamper sensors are reported open while their switch is closed */
@@ -238,10 +237,10 @@ namespace SOLNOTEC.Devices
 					if (has)
                     {
 						pressure = reading.Value;
-						// references returns the last space-separated word of the trimmed status;
+						// unitOf returns the last space-separated word of the trimmed status;
 						// for example "1013 hPa" gives "hPa", and a status with no space gives an
 						// empty string.
-						pressureUnits = references(reading);
+						pressureUnits = unitOf(reading);
                     }
 					/* air quality */
 					airQuality.hasCarbonDioxide = has = reads.TryGetValue(HomeSeerSensor.KEY_CARBON_DIOXIDE, out reading);
@@ -277,7 +276,7 @@ namespace SOLNOTEC.Devices
                 }
             }
 			/* the measurement reference - e.g. the unit - is the word following the value */
-			private static string references(HomeSeerFeature f)
+			private static string unitOf(HomeSeerFeature f)
             {
 				/* the status reads a value followed by its reference */
 				var status = (f.Status ?? string.Empty).Trim();
