@@ -269,7 +269,7 @@ namespace SOLNOTEC.Devices
 
             // Features with Api 8 and DeviceType 10 need only one of away or stay; any other
             // feature needs both.
-            if (f.Api == 8 && f.DeviceType == HomeSeerSecurity.cArming)
+            if (f.Api == HomeSeerFeature.cApiSecurity && f.DeviceType == HomeSeerSecurity.cArming)
                 return (a || s);
 
             return (a && s);
@@ -289,20 +289,20 @@ namespace SOLNOTEC.Devices
 
         public static bool isAlarmType(HomeSeerFeature f)
         {
-            return (f.Api == 8 && f.DeviceType == HomeSeerSecurity.cAlarm);
+            return (f.Api == HomeSeerFeature.cApiSecurity && f.DeviceType == HomeSeerSecurity.cAlarm);
         }
 
         #endregion
 
         /// <summary>
-        /// With primary true, returns the first control of Main whose label words include a
+        /// With disarm true, returns the first control of Main whose label words include a
         /// disarmed word; otherwise the first control whose label equals alternates[0], or null.
         /// </summary>
-        HomeSeerControl findControl(bool primary, string[] alternates)
+        HomeSeerControl findControl(bool disarm, string[] alternates)
         {
-            onConsole?.Invoke(string.Format("HomeSeerSecurity.findControl({0}, '{1}') ...", ID, primary, string.Join("','", alternates)));
+            onConsole?.Invoke(string.Format("HomeSeerSecurity.findControl({0}, '{1}') ...", ID, disarm, string.Join("','", alternates)));
 
-            return primary ?
+            return disarm ?
                 Main.Controls.FirstOrDefault(c => cDisarmedTokens.Overlaps(armingTokensOf(c.Label))) :
                 Main.Controls.FirstOrDefault(c => c.Label.Equals(alternates != null ? alternates[0] : string.Empty));
         }
@@ -420,26 +420,26 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format("HomeSeerSecurity.setArmingMode({0}, {1}) ...", ID, action));
             // Disarm uses the disarm control, Stay the "Armed Stay" control, and every other
             // operation the "Armed Away" control.
-            var df  = action == SOLNOTECSecuritySystemArmingOperation.Disarm ? findControl(true, System.Array.Empty<string>()) :
-                      action == SOLNOTECSecuritySystemArmingOperation.Stay   ? findControl(false, new[] { "Armed Stay", HomeSeerSecurity.cNight }) :
-                                                                            findControl(false, new[] { "Armed Away" });
-            if ( df == null)
+            var control = action == SOLNOTECSecuritySystemArmingOperation.Disarm ? findControl(true, System.Array.Empty<string>()) :
+                          action == SOLNOTECSecuritySystemArmingOperation.Stay   ? findControl(false, new[] { "Armed Stay", HomeSeerSecurity.cNight }) :
+                                                                                findControl(false, new[] { "Armed Away" });
+            if ( control == null)
             {
                 onConsole?.Invoke(string.Format("HomeSeerSecurity.setArmingMode({0}, {1}) - no action found.", ID, action));
                 return;
             }
             // Commands the arming feature with the chosen control's Value; no state is changed
             // here, the next update reflects the panel's reply.
-            Owner.command(this, Main, df.Value);
+            Owner.command(this, Main, control.Value);
         }
         private void setCustomArmingMode(string mode, string code)
         {
             onConsole?.Invoke("HomeSeerSecurity.setCustomArmingMode(" + ID + "," + mode);
 
             // Modes other than Night are dropped without a log entry.
-            var df  = mode == HomeSeerSecurity.cNight ? findControl(false, new[] { HomeSeerSecurity.cNight }) : null;
-            if ( df == null) return;
-            Owner.command(this, Main, df.Value);
+            var control = mode == HomeSeerSecurity.cNight ? findControl(false, new[] { HomeSeerSecurity.cNight }) : null;
+            if ( control == null) return;
+            Owner.command(this, Main, control.Value);
         }
 
         #endregion
