@@ -46,8 +46,8 @@ namespace SOLNOTEC.Devices
             var defaultMin = isCentigrade ? 7 : 45;
             var defaultMax = isCentigrade ? 35 : 95;
             var defaultStep = isCentigrade ? 0.5 : 1;
-            heat = extractRange(mHeat, 12, defaultMin, defaultMax, defaultStep);
-            cool = extractRange(mCool, 13, defaultMin, defaultMax, defaultStep);
+            heat = extractRange(mHeat, HomeSeerUse.HeatSetPoint, defaultMin, defaultMax, defaultStep);
+            cool = extractRange(mCool, HomeSeerUse.CoolSetPoint, defaultMin, defaultMax, defaultStep);
             auto = new SOLNOTECRange { min = defaultMin, max = defaultMax, step = defaultStep };
             findModes();
             update();
@@ -63,9 +63,9 @@ namespace SOLNOTEC.Devices
         {
             return $"{ID}: {Name}, {currentMode}, temp= {currentTemp}, heat= {heat.value}, cool= {cool.value}, {currentFanMode}, isAvailable= {isAvailable}";
         }
-        static private SOLNOTECRange extractRange(HomeSeerFeature device, int use, double defaultMin, double defaultMax, double defaultStep)
+        static private SOLNOTECRange extractRange(HomeSeerFeature feature, int use, double defaultMin, double defaultMax, double defaultStep)
         {
-            var control = device?.control(use);
+            var control = feature?.control(use);
             if (control != null && control.isRange && control.RangeEnd > control.RangeStart
                 && control.RangeStart >= defaultMin - 20 && control.RangeEnd <= defaultMax + 20)
             {
@@ -85,16 +85,16 @@ namespace SOLNOTEC.Devices
                     string label;
                     switch (item.Use)
                     {
-                        case 14:
+                        case HomeSeerUse.ModeOff:
                             label = GenericDevices.kOff;
                             break;
-                        case 15:
+                        case HomeSeerUse.ModeHeat:
                             label = GenericDevices.kHeat;
                             break;
-                        case 16:
+                        case HomeSeerUse.ModeCool:
                             label = GenericDevices.kCool;
                             break;
-                        case 17:
+                        case HomeSeerUse.ModeAuto:
                             label = GenericDevices.kAuto;
                             break;
                         default:
