@@ -278,7 +278,7 @@ namespace SOLNOTEC.Devices
                 username = (username ?? string.Empty).Trim();
                 // Uses a throwaway client with a 5-second timeout, so the linked state is not
                 // touched; a port of zero or less means 80.
-                SOLNOTECHttp link = server(host, port <= 0 ? defaultPort : port, 5, username, password);
+                SOLNOTECHttp link = server(host, port <= 0 ? defaultPort : port, checkSeconds, username, password);
                 try
                 {
                     // A one-entry event-log page serves as the probe; only whether the answer

@@ -20,7 +20,7 @@ using Crestron.DeviceDrivers.EntityModel;
 
 namespace SOLNOTEC.SDK.Platform
 {
-	#region üêº OBJECT: Appliance
+	#region 🐼 OBJECT: Appliance
 	public class CPLLCSDKPairedAppliance : CPLLCSDKPlatformExtension
 	{
 		#region FIELDS
@@ -155,7 +155,7 @@ namespace SOLNOTEC.SDK.Platform
 	}
 	#endregion
 
-	#region üêº OBJECT: Binary sensor
+	#region 🐼 OBJECT: Binary sensor
 	public class CPLLCSDKPairedBinarySensor : CPLLCSDKPlatformExtension
 	{
 		#region FIELDS
@@ -313,7 +313,7 @@ namespace SOLNOTEC.SDK.Platform
 	}
 	#endregion
 
-	#region üêº OBJECT: CPLLCSDKPairedButton
+	#region 🐼 OBJECT: CPLLCSDKPairedButton
 	public class CPLLCSDKPairedButton : CPLLCSDKPlatformExtension
 	{
 		#region FIELDS
