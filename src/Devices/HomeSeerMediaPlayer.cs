@@ -108,7 +108,7 @@ namespace SOLNOTEC.Devices
 			/* update instance data from connected device */
 			public void update()
 			{
-                onConsole?.Invoke($@"HomeSeer Button::update for #{ID}");
+                onConsole?.Invoke($@"HomeSeer MediaPlayer::update for #{ID}");
                 // The status comes from the feature keyed by API 1 and the status key, or else
                 // from the first feature offering play, pause or stop. Lower-cased text containing
                 // "play" means playing, text containing "pau" means paused, and anything else
@@ -142,14 +142,14 @@ namespace SOLNOTEC.Devices
                 catch (Exception ex)
                 {
                     // Errors are reported and not rethrown.
-                    onException?.Invoke($"HomeSeer Button::update for #{ID}", ex);
+                    onException?.Invoke($"HomeSeer MediaPlayer::update for #{ID}", ex);
                 }
 			}
 			/* support for issuing control command for code */
 			private void command(string command, int[] controls)
             {
 				/* publish console */
-				onConsole?.Invoke($@"HomeSeer Button::{command} for #{ID}");
+				onConsole?.Invoke($@"HomeSeer MediaPlayer::{command} for #{ID}");
 				/* find the required control */
 				var find = control(controls);
 				/* control found */
