@@ -671,10 +671,10 @@ namespace SOLNOTEC.Devices
         /// <summary>rank of a feature's sensor kind, used to choose the primary reading.</summary>
         private static int sensorRank(HomeSeerFeature w)
         {
-            object[] m = HomeSeerSensor.kindOf(w);
+            object[] sensorKind = HomeSeerSensor.kindOf(w);
             // sensorMulti ranks 0, sensor-binary 1 and sensor-accumulator 2; a null or any other
             // kind gets −1 and so sorts ahead of all three.
-            return Array.IndexOf(new[] { "sensorMulti", "sensor-binary", "sensor-accumulator" }, (m == null) ? string.Empty : (string)m[0]);
+            return Array.IndexOf(new[] { "sensorMulti", "sensor-binary", "sensor-accumulator" }, (sensorKind == null) ? string.Empty : (string)sensorKind[0]);
         }
 
         /// <summary>
@@ -690,11 +690,11 @@ namespace SOLNOTEC.Devices
             // a feature with a reading control is left to the readings
             if (f.Controls.Any(HomeSeerControl.isReadingControl)) { return null; }
             String[] valves = { "valve", "cmdNot-secure", "cmdAlarm" };
-            Object[] m = HomeSeerSensor.kindOf(f);
+            Object[] sensorKind = HomeSeerSensor.kindOf(f);
             // valveSibling lets a feature take the valve role when its root carries a valve name,
             // as long as it lacks codes 24 to 27 and has either no sensor kind or only
             // sensorMulti.
-            Boolean valveSibling = root?.named(valves) == true && !f.hasAny(new int[] { HomeSeerUse.MotionActive, HomeSeerUse.MotionInactive, HomeSeerUse.ContactActive, HomeSeerUse.ContactInactive }) && ((m == null) || ((String)m[0] == "sensorMulti"));
+            Boolean valveSibling = root?.named(valves) == true && !f.hasAny(new int[] { HomeSeerUse.MotionActive, HomeSeerUse.MotionInactive, HomeSeerUse.ContactActive, HomeSeerUse.ContactInactive }) && ((sensorKind == null) || ((String)sensorKind[0] == "sensorMulti"));
             if (f.named(valves) || valveSibling)
             {
                 // A valve candidate without code 1 or 2 and without an inverted door control falls
@@ -710,10 +710,10 @@ namespace SOLNOTEC.Devices
             if (f.has(HomeSeerUse.Dim)) { return "dimmer" ; }
             if (f.hasAny(new int[] { HomeSeerUse.MotionActive, HomeSeerUse.MotionInactive, HomeSeerUse.ContactActive, HomeSeerUse.ContactInactive })) { return "sensor"; }
             // Code 1 or 2 makes a switch, unless a sensor kind was found for the feature.
-            if (f.hasAny(new int[] { HomeSeerUse.On, HomeSeerUse.Off })) { return m == null ? "switch" : "sensor"; }
+            if (f.hasAny(new int[] { HomeSeerUse.On, HomeSeerUse.Off })) { return sensorKind == null ? "switch" : "sensor"; }
             // A feature with no controls but a sensor kind is still a sensor; anything else gets
             // no entity.
-            return (f.Controls.Count == 0 && m != null) ? "sensor" : null;
+            return (f.Controls.Count == 0 && sensorKind != null) ? "sensor" : null;
         }
 
         //======================================================================
