@@ -38,7 +38,7 @@ namespace SOLNOTEC.License
             setOn(atStart);
             if (isOn)
             {
-                setOnEx();
+                startLogger();
             }
         }
         private void setOn(bool value)
@@ -136,12 +136,12 @@ namespace SOLNOTEC.License
                 setOn(on);
                 if (on)
                 {
-                    setOnEx();
+                    startLogger();
                 }
             }
             onChanged?.Invoke(on);
         }
-        private void setOnEx()
+        private void startLogger()
         {
             Logger.Start();
             if (Logger.displayMessage == null)

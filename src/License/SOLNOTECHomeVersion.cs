@@ -65,9 +65,9 @@ namespace SOLNOTEC.License
             try
             {
                 string response = string.Empty;
-                var successfull = CrestronConsole.SendControlSystemCommand("VER -m", ref response);
+                var succeeded = CrestronConsole.SendControlSystemCommand("VER -m", ref response);
                 var match = parseResponse(response);
-                onConsole?.Invoke($"SOLNOTECHomeVersion.version() success {successfull}, parsed {match.Success}");
+                onConsole?.Invoke($"SOLNOTECHomeVersion.version() success {succeeded}, parsed {match.Success}");
                 if (!match.Success)
                 {
                     return;
